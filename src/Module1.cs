@@ -26,390 +26,392 @@ internal partial class Module1
   internal static b.Progress.State perAppDomainState;
   [FixedAddressValueType]
   internal static uint __exit_list_size_app_domain;
+  // The exit list's pointers are void*: Mono cannot compile a method that touches a field or local
+  // of a function pointer type.
   [FixedAddressValueType]
-  internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+  internal static unsafe void* __onexitbegin_app_domain;
   [FixedAddressValueType]
-  internal static unsafe delegate*<void>* __onexitend_app_domain;
+  internal static unsafe void* __onexitend_app_domain;
   [FixedAddressValueType]
   internal static unsafe void* lockHandle;
   [FixedAddressValueType]
   internal static int lockRefCount;
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "cStringLength", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe uint cStringLength(sbyte* text);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "nativeCompare", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   [return: MarshalAs(UnmanagedType.U1)]
   public static extern unsafe bool nativeCompare(int* left, int* right);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "nativeStatus", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern int nativeStatus();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosGood", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   [return: MarshalAs(UnmanagedType.U1)]
   public static extern unsafe bool iosGood(std.ios_base* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosFlags", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int iosFlags(std.ios_base* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosWidth", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int iosWidth(std.ios_base* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosWidth", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int iosWidth(std.ios_base* self, int width);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringConstructEmpty", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringConstruct(std.g* self, std.g._Has_debug_it hasDebugIt);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringConstructText", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringConstruct(std.g* self, sbyte* text);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringConstruct(std.g* self, std.g* other);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringDestruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void stringDestruct(std.g* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringAppendChar", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringAppend(std.g* self, sbyte ch);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringCharAt", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe sbyte* stringCharAt(std.g* self, uint index);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringCStr", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe sbyte* stringCStr(std.g* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringSize", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe uint stringSize(std.g* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosSetState", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void iosSetState(std.bq* self, int state, [MarshalAs(UnmanagedType.U1)] bool reraise);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosRdbuf", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.bi* iosRdbuf(std.bq* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "ostreamFlush", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.bs* ostreamFlush(std.bs* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "copyConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.ca* copyConstruct(std.ca* self, std.ca* other);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "allocatorConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.bw* allocatorConstruct(std.bw* self, std.bw* other);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "streambufPutChar", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int streambufPutChar(std.bi* self, sbyte ch);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "streambufLock", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void streambufLock(std.bi* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "copyConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.ce* copyConstruct(std.ce* self, std.ce* other);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "streambufUnlock", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void streambufUnlock(std.bi* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosTie", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.bs* iosTie(std.bq* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "ostreamSuffix", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void ostreamSuffix(std.bs* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "streambufPutChars", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int streambufPutChars(std.bi* self, sbyte* text, int count);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosFill", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe sbyte iosFill(std.bq* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "new", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* @new(uint size);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "__CxxQueryExceptionSize", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern int __CxxQueryExceptionSize();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "__CxxDetectRethrow", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int __CxxDetectRethrow(void* exception);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "__CxxUnregisterExceptionObject", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void __CxxUnregisterExceptionObject(void* storage, int rethrow);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "delete", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void delete(void* memory);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "__CxxExceptionFilter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int __CxxExceptionFilter(void* exception, void* type, int flags, void* copy);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "nativeFree", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void nativeFree(void* memory);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "__CxxRegisterExceptionObject", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int __CxxRegisterExceptionObject(void* exception, void* storage);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "uncaughtException", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   [return: MarshalAs(UnmanagedType.U1)]
   public static extern bool uncaughtException();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "lockitConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std._Lockit* lockitConstruct(std._Lockit* self, int kind);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "lockitDestruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void lockitDestruct(std._Lockit* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "exceptionConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.exception* exceptionConstruct(std.exception* self, std.exception* other);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "exceptionDestruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void exceptionDestruct(std.exception* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "writeString", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.bs* writeString(std.bs* stream, std.g* text);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "debugMessage", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void debugMessage(char* message, char* file, uint line);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "containerConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std._Container_base_secure* containerConstruct(std._Container_base_secure* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "containerDestruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void containerDestruct(std._Container_base_secure* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "containerOrphanAll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void containerOrphanAll(std._Container_base_secure* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosFail", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   [return: MarshalAs(UnmanagedType.U1)]
   public static extern unsafe bool iosFail(std.ios_base* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringConstruct(std.g* self, uint count, sbyte ch);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringAssign", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringAssign(std.g* self, std.g* other);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringAssign", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringAssign(std.g* self, sbyte* text);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringAppend", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringAppend(std.g* self, sbyte* text);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringAppendRepeated", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringAppendRepeated(std.g* self, uint count, sbyte ch);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringLength", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe uint stringLength(std.g* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringFind", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe uint stringFind(std.g* self, sbyte ch, uint offset);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "iosClear", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void iosClear(std.bq* self, int state, [MarshalAs(UnmanagedType.U1)] bool reraise);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "streamGet", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int streamGet(std.bf* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "streamPeek", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int streamPeek(std.bf* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "fileConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.er* fileConstruct(std.er* self, sbyte* name, int mode, int protection, int flags);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "fileDestruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void fileDestruct(std.er* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "stringStreamConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.es* stringStreamConstruct(std.es* self, std.g* text, int mode, int flags);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "allocatorConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.bw* allocatorConstruct(std.bw* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "deallocate", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void deallocate(std.bw* self, sbyte* memory, uint count);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "allocate", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe sbyte* allocate(std.bw* self, uint count);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "maxSize", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe uint maxSize(std.bw* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("msvcp90", EntryPoint = "_CxxThrowException", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void _CxxThrowException(void* exception, _s__ThrowInfo* throwInfo);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint = "isdigit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern int isdigit(int ch);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint = "isalpha", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern int isalpha(int ch);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "__RTDynamicCast", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* __RTDynamicCast(void* obj, int offset, void* sourceType, void* targetType, int isReference);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint = "isspace", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern int isspace(int ch);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "_invalid_parameter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void _invalid_parameter(char* expression, char* function, char* file, uint line, uint reserved);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "stringConcat", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringConcat(std.g* result, sbyte* left, std.g* right);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "stringConcat", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.g* stringConcat(std.g* result, std.g* left, std.g* right);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "exceptionConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.exception* exceptionConstruct(std.exception* self, sbyte** message);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+  [DllImport("msvcp90", EntryPoint = "exceptionConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe std.exception* exceptionConstruct(std.exception* self);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "memmove_s", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int memmove_s(void* destination, uint destinationSize, void* source, uint count);
@@ -418,7 +420,7 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* _getFiberPtrId();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "_amsg_exit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void _amsg_exit(int errorNumber);
@@ -427,62 +429,71 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern void __security_init_cookie();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+  [DllImport("msvcp90", EntryPoint = "Sleep", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void Sleep(uint milliseconds);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern void throwModuleLoadException(string message, Exception innerException);
+  public static void throwModuleLoadException(string message, Exception innerException)
+  {
+    throw new Exception(message, innerException);
+  }
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern void throwModuleLoadException(string message);
+  public static void throwModuleLoadException(string message)
+  {
+    throw new Exception(message);
+  }
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "nativeHelper", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void nativeHelper();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern void throwNestedModuleLoadException(Exception innerException, Exception nestedException);
+  public static void throwNestedModuleLoadException(Exception innerException, Exception nestedException)
+  {
+    // The load failure stays the inner exception; the failure of its cleanup rides along with it.
+    Exception exception = new Exception("The C++ module failed to load, and its cleanup failed too.\n", innerException);
+    exception.Data["NestedException"] = nestedException;
+    throw exception;
+  }
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern void registerUnloadHandler(EventHandler handler);
+  public static void registerUnloadHandler(EventHandler handler)
+  {
+    // The default domain is never unloaded, so the handler also runs at process exit.
+    AppDomain.CurrentDomain.DomainUnload += handler;
+    AppDomain.CurrentDomain.ProcessExit += handler;
+  }
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "_cexit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void _cexit();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "__FrameUnwindFilter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "terminate", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void terminate();
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "_encode_pointer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* _encode_pointer(void* pointer);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "_decode_pointer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* _decode_pointer(void* pointer);
 
-  [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+  [DllImport("msvcp90", EntryPoint = "_encoded_null", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* _encoded_null();

@@ -1,0 +1,165 @@
+// The module's start: the entry point, the static constructor that starts the module, the stages
+// that initialize (Module1.cs) runs through tz, and what its unload code calls.
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+internal partial class Module1
+{
+  // Per-process start-up has run.
+  [FixedAddressValueType]
+  internal static bool nn;
+  // Native start-up has run (isNativeInitialized).
+  [FixedAddressValueType]
+  internal static bool no;
+  // Native start-up has run in this domain.
+  [FixedAddressValueType]
+  internal static bool np;
+  // This module started the native runtime, so it must also end it (_cexit).
+  [FixedAddressValueType]
+  internal static bool ny;
+  // The number of domains that have loaded the module.
+  [FixedAddressValueType]
+  internal static int nq;
+  // The default domain's exit list, as _initatexit_m sets it: encoded begin and end (void*, as
+  // __onexitbegin_app_domain), size in slots.
+  [FixedAddressValueType]
+  internal static unsafe void* od;
+  [FixedAddressValueType]
+  internal static unsafe void* oe;
+  [FixedAddressValueType]
+  internal static uint oc;
+  [FixedAddressValueType]
+  internal static uint __native_dllmain_reason = 0xFFFFFFFF;
+  [FixedAddressValueType]
+  internal static uint __native_vcclrit_reason = 0xFFFFFFFF;
+  [FixedAddressValueType]
+  internal static __enative_startup_state __native_startup_state;
+
+  static unsafe Module1()
+  {
+    b.LanguageSupport languageSupport;
+    languageSupportConstruct(&languageSupport);
+    try
+    {
+      initialize(&languageSupport);
+    }
+    finally
+    {
+      languageSupportDestruct(&languageSupport);
+    }
+  }
+
+  internal static int Main(string[] args)
+  {
+    return main(args);
+  }
+
+  internal static unsafe void tz(b.LanguageSupport* self)
+  {
+    if (isInitializationNeeded())
+    {
+      initializeDefaultAppDomain(self);
+    }
+    domainInitialized = true;
+
+    gcrootAssign((fz*)self, "The C++ module failed to load during native initialization.\n");
+    nativeState = b.Progress.State.Started;
+    if (!isSafeToInitialize())
+    {
+      _amsg_exit(31);
+    }
+    __native_startup_state = __enative_startup_state.__initialized;
+    no = true;
+    np = true;
+    ny = true;
+    nativeState = b.Progress.State.Completed;
+
+    gcrootAssign((fz*)self, "The C++ module failed to load during process initialization.\n");
+    perProcessState = b.Progress.State.Started;
+    _initatexit_m();
+    nn = true;
+    perProcessState = b.Progress.State.Completed;
+
+    gcrootAssign((fz*)self, "The C++ module failed to load during appdomain initialization.\n");
+    perAppDomainState = b.Progress.State.Started;
+    _initatexit_app_domain();
+    perAppDomainState = b.Progress.State.Completed;
+
+    initializeUnloadEvents(self);
+    initialized = 1;
+  }
+
+  // This module has per-process start-up work.
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static bool tg()
+  {
+    return true;
+  }
+
+  // This module has native start-up work.
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static bool th()
+  {
+    return true;
+  }
+
+  // The program runs in one domain, the default one, so the callbacks run where they are called.
+  internal static unsafe void tk()
+  {
+    defaultDomainCallback(null);
+  }
+
+  internal static unsafe void uc()
+  {
+    uninitializeDefaultDomain(null);
+  }
+
+  internal static unsafe void up(object value)
+  {
+    lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+  }
+
+  internal static object uq()
+  {
+    ValueType handle = getLockHandle();
+    object value = handle != null ? ((GCHandle)handle).Target : null;
+    return value;
+  }
+
+  internal static unsafe void ur()
+  {
+    ((GCHandle)getLockHandle()).Free();
+    lockHandle = null;
+  }
+
+  internal static unsafe void _app_exit_callback()
+  {
+    runExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain);
+  }
+
+  internal static unsafe void _exit_callback()
+  {
+    runExitList(ref od, ref oe);
+  }
+
+  internal static unsafe void runExitList(ref void* begin, ref void* end)
+  {
+    // A list that was never set up holds a plain null: nothing to run and nothing to free.
+    if (begin != null)
+    {
+      // The process is 64-bit: the encoded pointers are read whole.
+      void** first = (void**)_decode_pointer(begin);
+      void** last = (void**)_decode_pointer(end);
+      // The last function registered runs first.
+      while (last > first)
+      {
+        last--;
+        ((delegate*<void>)*last)();
+      }
+      Marshal.FreeHGlobal((IntPtr)first);
+      begin = null;
+      end = null;
+    }
+  }
+}

@@ -1,0 +1,223 @@
+// Toker's own members beside its helpers in Module1.cs: the constructor, attach, the advance (qe),
+// getTok and the destructor (pw), and the vector and iterator helpers that those helpers call.
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+
+internal partial class Module1
+{
+  internal static unsafe Toker* tokerConstruct(Toker* self)
+  {
+    std.bw allocator;
+    *(int*)self = 0;
+    *(sbyte*)((nint)self + 5) = 0;
+    *(sbyte*)((nint)self + 6) = 0;
+    *(sbyte*)((nint)self + 7) = 0;
+    // Each of these characters is a token of its own. A newline is one too, so callers see line ends.
+    fixed (byte* singleCharTokens = Encoding.ASCII.GetBytes("(){}[];\n\0"))
+    {
+      stringConstruct((std.g*)((nint)self + 8), (sbyte*)singleCharTokens);
+    }
+    allocBaseConstruct((std.fq*)((nint)self + 40), &allocator);
+    vectorAllocate((std.fh*)((nint)self + 40), 0);
+    // Single quotes open quotes too, so a char literal such as '"' is one token.
+    *(byte*)((nint)self + 69) = 1;
+    *(sbyte*)((nint)self + 70) = 0;
+    *(sbyte*)((nint)self + 80) = 0;
+    return self;
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool tokerAttach(Toker* self, std.g* name)
+  {
+    if (*(int*)self != 0)
+    {
+      fileDestruct((std.er*)*(int*)self);
+      delete((void*)*(int*)self);
+    }
+    std.er* stream = (std.er*)@new((uint)sizeof(std.er));
+    // Mode 1 opens for input, protection 64 shares the file with others, and flag 1 constructs the
+    // virtual base.
+    *(int*)self = (int)fileConstruct(stream, stringCStr(name), 1, 64, 1);
+    qe(self);
+    bool good = iosGood((std.ios_base*)*(int*)self);
+    return good;
+  }
+
+  internal static unsafe void qe(Toker* self)
+  {
+    *(sbyte*)((nint)self + 5) = *(sbyte*)((nint)self + 6);
+    *(sbyte*)((nint)self + 6) = *(sbyte*)((nint)self + 7);
+    *(sbyte*)((nint)self + 7) = (sbyte)tokerGet(self);
+  }
+
+  internal static unsafe std.g* tokerGetTok(Toker* self, std.g* result)
+  {
+    std.g._Has_debug_it hasDebugIt;
+    stringConstruct(result, *hasDebugItConstruct(&hasDebugIt, true));
+    tokerSkipWhiteSpace(self);
+    // At end of file the token stays empty.
+    if (tokerIsFileEnd(self))
+    {
+      return result;
+    }
+    stringAppend(result, *(sbyte*)((nint)self + 7));
+    qe(self);
+    if (tokerIsSingleCharToken(self, *(sbyte*)((nint)self + 6)))
+    {
+      return result;
+    }
+    // End of file also ends a comment or a quote.
+    if (tokerIsBeginComment(self))
+    {
+      while (!tokerIsEndComment(self) && !tokerIsFileEnd(self))
+      {
+        stringAppend(result, *(sbyte*)((nint)self + 7));
+        qe(self);
+      }
+      // A block comment keeps its closing slash. A line comment leaves its newline to the next token.
+      if (*(byte*)((nint)self + 70) == 0 && !tokerIsFileEnd(self))
+      {
+        stringAppend(result, *(sbyte*)((nint)self + 7));
+        qe(self);
+      }
+    }
+    else if (tokerIsBeginQuote(self))
+    {
+      while (!tokerIsEndQuote(self) && !tokerIsFileEnd(self))
+      {
+        stringAppend(result, *(sbyte*)((nint)self + 7));
+        qe(self);
+      }
+      if (!tokerIsFileEnd(self))
+      {
+        stringAppend(result, *(sbyte*)((nint)self + 7));
+        qe(self);
+      }
+    }
+    else
+    {
+      while (!tokerIsTokenEnd(self))
+      {
+        stringAppend(result, *(sbyte*)((nint)self + 7));
+        qe(self);
+      }
+    }
+    return result;
+  }
+
+  internal static unsafe void pw(Toker* self)
+  {
+    if (*(int*)self != 0)
+    {
+      fileDestruct((std.er*)*(int*)self);
+      delete((void*)*(int*)self);
+    }
+    vectorTidy((std.fh*)((nint)self + 40));
+    vectorValDestruct((std.fj*)((nint)self + 40));
+    stringDestruct((std.g*)((nint)self + 8));
+  }
+
+  internal static unsafe sbyte* qt(std.fh* self, uint index)
+  {
+    sbyte* element = (sbyte*)(*(int*)((nint)self + 8) + (int)index);
+    return element;
+  }
+
+  internal static unsafe sbyte* qu(std.fh* self)
+  {
+    sbyte* element = (sbyte*)(*(int*)((nint)self + 12) - 1);
+    return element;
+  }
+
+  internal static unsafe void qw(std.fh* self)
+  {
+    if (!vectorEmpty(self))
+    {
+      vectorDestroy(self, qu(self), (sbyte*)*(int*)((nint)self + 12));
+      *(int*)((nint)self + 12) = *(int*)((nint)self + 12) - 1;
+    }
+  }
+
+  internal static unsafe void om(std._Iterator_base* self, std._Iterator_base* _Right)
+  {
+    *(int*)self = *(int*)_Right;
+  }
+
+  internal static unsafe void po(std._Iterator_base* self)
+  {
+    *(int*)self = 0;
+  }
+
+  internal static unsafe std.fl* qz(std.fl* self, sbyte* _Ptr, std._Container_base_secure* _Pvector)
+  {
+    ranitConstruct((std.fn*)self);
+    *(int*)self = (int)_Pvector;
+    *(int*)((nint)self + 8) = (int)_Ptr;
+    return self;
+  }
+
+  internal static unsafe std.fl* qz(std.fl* self, std.fl* other)
+  {
+    ranitConstruct((std.fn*)self, (std.fn*)other);
+    *(int*)((nint)self + 8) = *(int*)((nint)other + 8);
+    return self;
+  }
+
+  internal static void ru()
+  {
+    throw new SEHException("vector<T> too long");
+  }
+
+  internal static unsafe sbyte* ry(std.fl* self)
+  {
+    sbyte* element = (sbyte*)*(int*)((nint)self + 8);
+    return element;
+  }
+
+  internal static unsafe std.fl* sc(std.fl* self, int _Off)
+  {
+    *(int*)((nint)self + 8) = *(int*)((nint)self + 8) + _Off;
+    return self;
+  }
+
+  internal static unsafe void sb(std.fl* self, std.fl* _Right)
+  {
+    Debug.Assert(*(int*)self != 0 && *(int*)self == *(int*)_Right, "vector iterators incompatible");
+  }
+
+  internal static unsafe void sf(sbyte* _First, sbyte* _Last, std.bw* _Al)
+  {
+    destroyRange(_First, _Last, _Al, pointerCategory(&_First, &_Last));
+  }
+
+  internal static unsafe void sg(sbyte* _First, uint _Count, sbyte* _Val, std.bw* _Al)
+  {
+    std._Range_checked_iterator_tag checkedTag;
+    uninitializedFill(_First, _Count, _Val, _Al, pointerCategory(&_First, &_First), checkedTag);
+  }
+
+  internal static unsafe sbyte* so(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.bw* _Al)
+  {
+    std._Range_checked_iterator_tag checkedTag;
+    sbyte* end = uninitializedMove(_First, _Last, _Dest, _Al, moveCategory(&_Dest), checkedTag);
+    return end;
+  }
+
+  internal static unsafe void su(sbyte* _First, uint _Count, sbyte* _Val)
+  {
+    std._Range_checked_iterator_tag checkedTag;
+    fillCount(_First, _Count, _Val, checkedTag);
+  }
+
+  internal static unsafe sbyte* sy(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.bw* _Al)
+  {
+    while (_First != _Last)
+    {
+      *_Dest = *_First;
+      _First = (sbyte*)((nint)_First + 1);
+      _Dest = (sbyte*)((nint)_Dest + 1);
+    }
+    return _Dest;
+  }
+}
