@@ -65,6 +65,7 @@ internal partial class Module1
 
     gcrootAssign((fz*)self, "The C++ module failed to load during native initialization.\n");
     nativeState = b.Progress.State.Started;
+    // Native start-up is refused inside a loader-lock callback: the runtime ends the process.
     if (!isSafeToInitialize())
     {
       _amsg_exit(31);
