@@ -1714,14 +1714,14 @@ internal partial class Module1
               }
               catch (OutOfMemoryException)
               {
-                // If the doubled block cannot be had, a second try asks for just 8 more bytes. The
-                // size field, however, is raised by 4.
+                // If the doubled block cannot be had, a second try asks for just 8 more bytes, and
+                // the size field is raised by the same 2 slots.
                 fallbackSize = new IntPtr(*(int*)__pexit_list_size * 4 + 8);
                 oldBlock = new IntPtr((void*)begin);
                 fallbackBlock = Marshal.ReAllocHGlobal(oldBlock, fallbackSize);
                 end = (delegate*<void>*)((nint)fallbackBlock.ToPointer() + ((nint)end - (nint)begin));
                 begin = (delegate*<void>*)fallbackBlock.ToPointer();
-                *(int*)__pexit_list_size = *(int*)__pexit_list_size + 4;
+                *(int*)__pexit_list_size = *(int*)__pexit_list_size + 2;
               }
             }
             *end = func;
