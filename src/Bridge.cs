@@ -14,7 +14,7 @@ internal class Bridge : IDisposable
   // Returns whether the file opened.
   public unsafe bool fileToTokenize(string path)
   {
-    std.g name;
+    std.basic_string name;
     fixed (byte* text = Encoding.Default.GetBytes(path + "\0"))
     {
       Module1.stringConstruct(&name, (sbyte*)text);
@@ -27,7 +27,7 @@ internal class Bridge : IDisposable
   // Returns the next token; an empty one at end of file.
   public unsafe string getTok()
   {
-    std.g token;
+    std.basic_string token;
     Module1.tokerGetTok(toker, &token);
     string text = new string(Module1.stringCStr(&token));
     Module1.stringDestruct(&token);

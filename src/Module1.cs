@@ -13,17 +13,17 @@ internal partial class Module1
   [FixedAddressValueType]
   internal static int unloading;
   [FixedAddressValueType]
-  internal static b.Progress.State vtablesState;
+  internal static CrtImplementationDetails.Progress.State vtablesState;
   [FixedAddressValueType]
   internal static bool domainInitialized;
   [FixedAddressValueType]
-  internal static b.Progress.State nativeState;
+  internal static CrtImplementationDetails.Progress.State nativeState;
   [FixedAddressValueType]
   internal static int initialized;
   [FixedAddressValueType]
-  internal static b.Progress.State perProcessState;
+  internal static CrtImplementationDetails.Progress.State perProcessState;
   [FixedAddressValueType]
-  internal static b.Progress.State perAppDomainState;
+  internal static CrtImplementationDetails.Progress.State perAppDomainState;
   [FixedAddressValueType]
   internal static uint __exit_list_size_app_domain;
   // The exit list's pointers are void*: Mono cannot compile a method that touches a field or local
@@ -77,57 +77,57 @@ internal partial class Module1
   [DllImport("msvcp90", EntryPoint = "stringConstructEmpty", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringConstruct(std.g* self, std.g._Has_debug_it hasDebugIt);
+  public static extern unsafe std.basic_string* stringConstruct(std.basic_string* self, std.basic_string._Has_debug_it hasDebugIt);
 
   [DllImport("msvcp90", EntryPoint = "stringConstructText", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringConstruct(std.g* self, sbyte* text);
+  public static extern unsafe std.basic_string* stringConstruct(std.basic_string* self, sbyte* text);
 
   [DllImport("msvcp90", EntryPoint = "stringConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringConstruct(std.g* self, std.g* other);
+  public static extern unsafe std.basic_string* stringConstruct(std.basic_string* self, std.basic_string* other);
 
   [DllImport("msvcp90", EntryPoint = "stringDestruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void stringDestruct(std.g* self);
+  public static extern unsafe void stringDestruct(std.basic_string* self);
 
   [DllImport("msvcp90", EntryPoint = "stringAppendChar", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringAppend(std.g* self, sbyte ch);
+  public static extern unsafe std.basic_string* stringAppend(std.basic_string* self, sbyte ch);
 
   [DllImport("msvcp90", EntryPoint = "stringCharAt", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe sbyte* stringCharAt(std.g* self, uint index);
+  public static extern unsafe sbyte* stringCharAt(std.basic_string* self, uint index);
 
   [DllImport("msvcp90", EntryPoint = "stringCStr", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe sbyte* stringCStr(std.g* self);
+  public static extern unsafe sbyte* stringCStr(std.basic_string* self);
 
   [DllImport("msvcp90", EntryPoint = "stringSize", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe uint stringSize(std.g* self);
+  public static extern unsafe uint stringSize(std.basic_string* self);
 
   [DllImport("msvcp90", EntryPoint = "iosSetState", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void iosSetState(std.bq* self, int state, [MarshalAs(UnmanagedType.U1)] bool reraise);
+  public static extern unsafe void iosSetState(std.basic_ios* self, int state, [MarshalAs(UnmanagedType.U1)] bool reraise);
 
   [DllImport("msvcp90", EntryPoint = "iosRdbuf", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.bi* iosRdbuf(std.bq* self);
+  public static extern unsafe std.basic_streambuf* iosRdbuf(std.basic_ios* self);
 
   [DllImport("msvcp90", EntryPoint = "ostreamFlush", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.bs* ostreamFlush(std.bs* self);
+  public static extern unsafe std.basic_ostream* ostreamFlush(std.basic_ostream* self);
 
   [DllImport("msvcp90", EntryPoint = "copyConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -137,17 +137,17 @@ internal partial class Module1
   [DllImport("msvcp90", EntryPoint = "allocatorConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.bw* allocatorConstruct(std.bw* self, std.bw* other);
+  public static extern unsafe std.allocator* allocatorConstruct(std.allocator* self, std.allocator* other);
 
   [DllImport("msvcp90", EntryPoint = "streambufPutChar", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe int streambufPutChar(std.bi* self, sbyte ch);
+  public static extern unsafe int streambufPutChar(std.basic_streambuf* self, sbyte ch);
 
   [DllImport("msvcp90", EntryPoint = "streambufLock", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void streambufLock(std.bi* self);
+  public static extern unsafe void streambufLock(std.basic_streambuf* self);
 
   [DllImport("msvcp90", EntryPoint = "copyConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -157,27 +157,27 @@ internal partial class Module1
   [DllImport("msvcp90", EntryPoint = "streambufUnlock", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void streambufUnlock(std.bi* self);
+  public static extern unsafe void streambufUnlock(std.basic_streambuf* self);
 
   [DllImport("msvcp90", EntryPoint = "iosTie", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.bs* iosTie(std.bq* self);
+  public static extern unsafe std.basic_ostream* iosTie(std.basic_ios* self);
 
   [DllImport("msvcp90", EntryPoint = "ostreamSuffix", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void ostreamSuffix(std.bs* self);
+  public static extern unsafe void ostreamSuffix(std.basic_ostream* self);
 
   [DllImport("msvcp90", EntryPoint = "streambufPutChars", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe int streambufPutChars(std.bi* self, sbyte* text, int count);
+  public static extern unsafe int streambufPutChars(std.basic_streambuf* self, sbyte* text, int count);
 
   [DllImport("msvcp90", EntryPoint = "iosFill", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe sbyte iosFill(std.bq* self);
+  public static extern unsafe sbyte iosFill(std.basic_ios* self);
 
   [DllImport("msvcp90", EntryPoint = "new", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -248,7 +248,7 @@ internal partial class Module1
   [DllImport("msvcp90", EntryPoint = "writeString", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.bs* writeString(std.bs* stream, std.g* text);
+  public static extern unsafe std.basic_ostream* writeString(std.basic_ostream* stream, std.basic_string* text);
 
   [DllImport("msvcp90", EntryPoint = "debugMessage", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -279,87 +279,87 @@ internal partial class Module1
   [DllImport("msvcp90", EntryPoint = "stringConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringConstruct(std.g* self, uint count, sbyte ch);
+  public static extern unsafe std.basic_string* stringConstruct(std.basic_string* self, uint count, sbyte ch);
 
   [DllImport("msvcp90", EntryPoint = "stringAssign", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringAssign(std.g* self, std.g* other);
+  public static extern unsafe std.basic_string* stringAssign(std.basic_string* self, std.basic_string* other);
 
   [DllImport("msvcp90", EntryPoint = "stringAssign", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringAssign(std.g* self, sbyte* text);
+  public static extern unsafe std.basic_string* stringAssign(std.basic_string* self, sbyte* text);
 
   [DllImport("msvcp90", EntryPoint = "stringAppend", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringAppend(std.g* self, sbyte* text);
+  public static extern unsafe std.basic_string* stringAppend(std.basic_string* self, sbyte* text);
 
   [DllImport("msvcp90", EntryPoint = "stringAppendRepeated", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringAppendRepeated(std.g* self, uint count, sbyte ch);
+  public static extern unsafe std.basic_string* stringAppendRepeated(std.basic_string* self, uint count, sbyte ch);
 
   [DllImport("msvcp90", EntryPoint = "stringLength", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe uint stringLength(std.g* self);
+  public static extern unsafe uint stringLength(std.basic_string* self);
 
   [DllImport("msvcp90", EntryPoint = "stringFind", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe uint stringFind(std.g* self, sbyte ch, uint offset);
+  public static extern unsafe uint stringFind(std.basic_string* self, sbyte ch, uint offset);
 
   [DllImport("msvcp90", EntryPoint = "iosClear", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void iosClear(std.bq* self, int state, [MarshalAs(UnmanagedType.U1)] bool reraise);
+  public static extern unsafe void iosClear(std.basic_ios* self, int state, [MarshalAs(UnmanagedType.U1)] bool reraise);
 
   [DllImport("msvcp90", EntryPoint = "streamGet", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe int streamGet(std.bf* self);
+  public static extern unsafe int streamGet(std.basic_istream* self);
 
   [DllImport("msvcp90", EntryPoint = "streamPeek", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe int streamPeek(std.bf* self);
+  public static extern unsafe int streamPeek(std.basic_istream* self);
 
   [DllImport("msvcp90", EntryPoint = "fileConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.er* fileConstruct(std.er* self, sbyte* name, int mode, int protection, int flags);
+  public static extern unsafe std.basic_ifstream* fileConstruct(std.basic_ifstream* self, sbyte* name, int mode, int protection, int flags);
 
   [DllImport("msvcp90", EntryPoint = "fileDestruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void fileDestruct(std.er* self);
+  public static extern unsafe void fileDestruct(std.basic_ifstream* self);
 
   [DllImport("msvcp90", EntryPoint = "stringStreamConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.es* stringStreamConstruct(std.es* self, std.g* text, int mode, int flags);
+  public static extern unsafe std.basic_stringstream* stringStreamConstruct(std.basic_stringstream* self, std.basic_string* text, int mode, int flags);
 
   [DllImport("msvcp90", EntryPoint = "allocatorConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.bw* allocatorConstruct(std.bw* self);
+  public static extern unsafe std.allocator* allocatorConstruct(std.allocator* self);
 
   [DllImport("msvcp90", EntryPoint = "deallocate", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void deallocate(std.bw* self, sbyte* memory, uint count);
+  public static extern unsafe void deallocate(std.allocator* self, sbyte* memory, uint count);
 
   [DllImport("msvcp90", EntryPoint = "allocate", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe sbyte* allocate(std.bw* self, uint count);
+  public static extern unsafe sbyte* allocate(std.allocator* self, uint count);
 
   [DllImport("msvcp90", EntryPoint = "maxSize", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe uint maxSize(std.bw* self);
+  public static extern unsafe uint maxSize(std.allocator* self);
 
   [DllImport("msvcp90", EntryPoint = "_CxxThrowException", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -394,12 +394,12 @@ internal partial class Module1
   [DllImport("msvcp90", EntryPoint = "stringConcat", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringConcat(std.g* result, sbyte* left, std.g* right);
+  public static extern unsafe std.basic_string* stringConcat(std.basic_string* result, sbyte* left, std.basic_string* right);
 
   [DllImport("msvcp90", EntryPoint = "stringConcat", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe std.g* stringConcat(std.g* result, std.g* left, std.g* right);
+  public static extern unsafe std.basic_string* stringConcat(std.basic_string* result, std.basic_string* left, std.basic_string* right);
 
   [DllImport("msvcp90", EntryPoint = "exceptionConstruct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -511,13 +511,13 @@ internal partial class Module1
   {
     // The message string lives 12 bytes into the exception object. The pointer is valid only while
     // the object is alive.
-    sbyte* message = stringCStr((std.g*)((nint)self + 12));
+    sbyte* message = stringCStr((std.basic_string*)((nint)self + 12));
     return message;
   }
 
   internal static unsafe sbyte* runtimeErrorWhat(std.runtime_error* self)
   {
-    sbyte* message = stringCStr((std.g*)((nint)self + 12));
+    sbyte* message = stringCStr((std.basic_string*)((nint)self + 12));
     return message;
   }
 
@@ -582,14 +582,14 @@ internal partial class Module1
     return exitCode;
   }
 
-  internal static unsafe std.g._Has_debug_it* hasDebugItConstruct(std.g._Has_debug_it* self, [MarshalAs(UnmanagedType.U1)] bool _Val)
+  internal static unsafe std.basic_string._Has_debug_it* hasDebugItConstruct(std.basic_string._Has_debug_it* self, [MarshalAs(UnmanagedType.U1)] bool _Val)
   {
     *(bool*)self = _Val;
     return self;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool sentryIsOk(std.bs.sentry* self)
+  internal static unsafe bool sentryIsOk(std.basic_ostream.sentry* self)
   {
     // The sentry's ok flag is the byte at offset 4.
     bool ok = *(byte*)((nint)self + 4) != 0;
@@ -650,14 +650,14 @@ internal partial class Module1
     int ch;
     // Characters pushed back into the vector at offset 40 are consumed before the stream is read
     // again.
-    if (vectorSize((std.fh*)((nint)self + 40)) > 0)
+    if (vectorSize((std.vector*)((nint)self + 40)) > 0)
     {
       // A peek looks at the last pushed-back character without removing it.
-      ch = *(qt((std.fh*)((nint)self + 40), vectorSize((std.fh*)((nint)self + 40)) - 1));
+      ch = *(qt((std.vector*)((nint)self + 40), vectorSize((std.vector*)((nint)self + 40)) - 1));
     }
     else
     {
-      ch = streamPeek((std.bf*)*(int*)self);
+      ch = streamPeek((std.basic_istream*)*(int*)self);
     }
 
     return ch;
@@ -666,17 +666,17 @@ internal partial class Module1
   internal static unsafe int tokerGet(Toker* self)
   {
     int ch;
-    if (vectorSize((std.fh*)((nint)self + 40)) > 0)
+    if (vectorSize((std.vector*)((nint)self + 40)) > 0)
     {
       // A get takes the pushed-back character and removes it from the vector. The cast
       // sign-extends, so bytes above 127 come out negative.
-      sbyte pushedBack = *(qu((std.fh*)((nint)self + 40)));
-      qw((std.fh*)((nint)self + 40));
+      sbyte pushedBack = *(qu((std.vector*)((nint)self + 40)));
+      qw((std.vector*)((nint)self + 40));
       ch = pushedBack;
     }
     else
     {
-      ch = streamGet((std.bf*)*(int*)self);
+      ch = streamGet((std.basic_istream*)*(int*)self);
     }
     return ch;
   }
@@ -687,7 +687,7 @@ internal partial class Module1
     bool result;
     // A character counts as a single-character token when it appears in the string at offset 8. A
     // failed find returns a position past the length.
-    if (stringFind((std.g*)((nint)self + 8), ch, 0) < stringLength((std.g*)((nint)self + 8)))
+    if (stringFind((std.basic_string*)((nint)self + 8), ch, 0) < stringLength((std.basic_string*)((nint)self + 8)))
     {
       result = true;
     }
@@ -848,7 +848,7 @@ internal partial class Module1
     return result;
   }
 
-  internal static unsafe uint vectorSize(std.fh* self)
+  internal static unsafe uint vectorSize(std.vector* self)
   {
     // The size is the end pointer minus the first pointer. The elements are one byte each, so this
     // is a count of characters.
@@ -856,46 +856,46 @@ internal partial class Module1
     return size;
   }
 
-  internal static unsafe void vectorValDestruct(std.fj* self)
+  internal static unsafe void vectorValDestruct(std._Vector_val* self)
   {
-    allocBaseDestruct((std.fq*)self);
+    allocBaseDestruct((std._Container_base_aux_alloc_empty*)self);
   }
 
-  internal static unsafe void iteratorDestruct(std.fk* self)
+  internal static unsafe void iteratorDestruct(std._Vector_iterator* self)
   {
-    constIteratorDestruct((std.fl*)self);
+    constIteratorDestruct((std._Vector_const_iterator*)self);
   }
 
-  internal static unsafe void constIteratorDestruct(std.fl* self)
+  internal static unsafe void constIteratorDestruct(std._Vector_const_iterator* self)
   {
-    ranitDestruct((std.fn*)self);
+    ranitDestruct((std._Ranit*)self);
   }
 
   [SpecialName]
-  internal static unsafe std.fn* ranitConstruct(std.fn* self, std.fn* other)
+  internal static unsafe std._Ranit* ranitConstruct(std._Ranit* self, std._Ranit* other)
   {
-    ranitBaseConstruct((std.fp*)self, (std.fp*)other);
+    ranitBaseConstruct((std._Ranit_base*)self, (std._Ranit_base*)other);
     return self;
   }
 
-  internal static unsafe void ranitDestruct(std.fn* self)
+  internal static unsafe void ranitDestruct(std._Ranit* self)
   {
-    ranitBaseDestruct((std.fp*)self);
+    ranitBaseDestruct((std._Ranit_base*)self);
   }
 
   [SpecialName]
-  internal static unsafe std.fp* ranitBaseConstruct(std.fp* self, std.fp* other)
+  internal static unsafe std._Ranit_base* ranitBaseConstruct(std._Ranit_base* self, std._Ranit_base* other)
   {
     iteratorBaseConstruct((std._Iterator_base*)self, (std._Iterator_base*)other);
     return self;
   }
 
-  internal static unsafe void ranitBaseDestruct(std.fp* self)
+  internal static unsafe void ranitBaseDestruct(std._Ranit_base* self)
   {
     po((std._Iterator_base*)self);
   }
 
-  internal static unsafe uint vectorCapacity(std.fh* self)
+  internal static unsafe uint vectorCapacity(std.vector* self)
   {
     int capacity;
     // A null first pointer means nothing is allocated, so the capacity is 0.
@@ -913,7 +913,7 @@ internal partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool vectorEmpty(std.fh* self)
+  internal static unsafe bool vectorEmpty(std.vector* self)
   {
     int empty;
     if (vectorSize(self) == 0)
@@ -929,7 +929,7 @@ internal partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool vectorAllocate(std.fh* self, uint _Capacity)
+  internal static unsafe bool vectorAllocate(std.vector* self, uint _Capacity)
   {
     *(int*)((nint)self + 8) = 0;
     *(int*)((nint)self + 12) = 0;
@@ -949,7 +949,7 @@ internal partial class Module1
       }
       else
       {
-        *(int*)((nint)self + 8) = (int)allocate((std.bw*)((nint)self + 4), _Capacity);
+        *(int*)((nint)self + 8) = (int)allocate((std.allocator*)((nint)self + 4), _Capacity);
         *(int*)((nint)self + 12) = *(int*)((nint)self + 8);
         *(int*)((nint)self + 16) = *(int*)((nint)self + 8) + (int)_Capacity;
       }
@@ -958,12 +958,12 @@ internal partial class Module1
     return allocated;
   }
 
-  internal static unsafe void vectorDestroy(std.fh* self, sbyte* _First, sbyte* _Last)
+  internal static unsafe void vectorDestroy(std.vector* self, sbyte* _First, sbyte* _Last)
   {
-    sf(_First, _Last, (std.bw*)((nint)self + 4));
+    sf(_First, _Last, (std.allocator*)((nint)self + 4));
   }
 
-  internal static unsafe void vectorTidy(std.fh* self)
+  internal static unsafe void vectorTidy(std.vector* self)
   {
     // Iterators are detached before the storage is freed. Otherwise they would point into released
     // memory.
@@ -971,52 +971,52 @@ internal partial class Module1
     {
       containerOrphanAll((std._Container_base_secure*)self);
       vectorDestroy(self, (sbyte*)*(int*)((nint)self + 8), (sbyte*)*(int*)((nint)self + 12));
-      deallocate((std.bw*)((nint)self + 4), (sbyte*)*(int*)((nint)self + 8), (uint)(*(int*)((nint)self + 16) - *(int*)((nint)self + 8)));
+      deallocate((std.allocator*)((nint)self + 4), (sbyte*)*(int*)((nint)self + 8), (uint)(*(int*)((nint)self + 16) - *(int*)((nint)self + 8)));
     }
     *(int*)((nint)self + 8) = 0;
     *(int*)((nint)self + 12) = 0;
     *(int*)((nint)self + 16) = 0;
   }
 
-  internal static unsafe sbyte* vectorFill(std.fh* self, sbyte* _Ptr, uint _Count, sbyte* _Val)
+  internal static unsafe sbyte* vectorFill(std.vector* self, sbyte* _Ptr, uint _Count, sbyte* _Val)
   {
-    sg(_Ptr, _Count, _Val, (std.bw*)((nint)self + 4));
+    sg(_Ptr, _Count, _Val, (std.allocator*)((nint)self + 4));
     // The result points one past the last filled byte. For example, 3 bytes filled from p give
     // p+3.
     sbyte* end = (sbyte*)((nint)_Ptr + (int)_Count);
     return end;
   }
 
-  internal static unsafe void allocBaseDestruct(std.fq* self)
+  internal static unsafe void allocBaseDestruct(std._Container_base_aux_alloc_empty* self)
   {
     containerDestruct((std._Container_base_secure*)self);
   }
 
-  internal static unsafe sbyte* iteratorDereference(std.fk* self)
+  internal static unsafe sbyte* iteratorDereference(std._Vector_iterator* self)
   {
-    sbyte* value = ry((std.fl*)self);
+    sbyte* value = ry((std._Vector_const_iterator*)self);
     return value;
   }
 
-  internal static unsafe uint vectorMaxSize(std.fh* self)
+  internal static unsafe uint vectorMaxSize(std.vector* self)
   {
-    uint size = maxSize((std.bw*)((nint)self + 4));
+    uint size = maxSize((std.allocator*)((nint)self + 4));
     return size;
   }
 
-  internal static unsafe std.fq* allocBaseConstruct(std.fq* self, std.bw* allocator)
+  internal static unsafe std._Container_base_aux_alloc_empty* allocBaseConstruct(std._Container_base_aux_alloc_empty* self, std.allocator* allocator)
   {
     containerConstruct((std._Container_base_secure*)self);
     return self;
   }
 
-  internal static unsafe std.fk* iteratorConstruct(std.fk* self, sbyte* _Ptr, std._Container_base_secure* _Pvector)
+  internal static unsafe std._Vector_iterator* iteratorConstruct(std._Vector_iterator* self, sbyte* _Ptr, std._Container_base_secure* _Pvector)
   {
-    qz((std.fl*)self, _Ptr, _Pvector);
+    qz((std._Vector_const_iterator*)self, _Ptr, _Pvector);
     return self;
   }
 
-  internal static unsafe int constIteratorDifference(std.fl* self, std.fl* _Right)
+  internal static unsafe int constIteratorDifference(std._Vector_const_iterator* self, std._Vector_const_iterator* _Right)
   {
     sb(self, _Right);
     // The difference is taken between the pointer fields at offset 8, after the compatibility
@@ -1026,34 +1026,34 @@ internal partial class Module1
   }
 
   [SpecialName]
-  internal static unsafe std.fk* iteratorConstruct(std.fk* self, std.fk* other)
+  internal static unsafe std._Vector_iterator* iteratorConstruct(std._Vector_iterator* self, std._Vector_iterator* other)
   {
-    qz((std.fl*)self, (std.fl*)other);
+    qz((std._Vector_const_iterator*)self, (std._Vector_const_iterator*)other);
     return self;
   }
 
-  internal static unsafe std.fk* iteratorAdd(std.fk* self, int _Off)
+  internal static unsafe std._Vector_iterator* iteratorAdd(std._Vector_iterator* self, int _Off)
   {
-    sc((std.fl*)self, _Off);
-    std.fk* result = self;
+    sc((std._Vector_const_iterator*)self, _Off);
+    std._Vector_iterator* result = self;
     return result;
   }
 
-  internal static unsafe std.fn* ranitConstruct(std.fn* self)
+  internal static unsafe std._Ranit* ranitConstruct(std._Ranit* self)
   {
-    ranitBaseConstruct((std.fp*)self);
+    ranitBaseConstruct((std._Ranit_base*)self);
     return self;
   }
 
-  internal static unsafe std.fp* ranitBaseConstruct(std.fp* self)
+  internal static unsafe std._Ranit_base* ranitBaseConstruct(std._Ranit_base* self)
   {
     iteratorBaseConstruct((std._Iterator_base*)self);
     return self;
   }
 
-  internal static unsafe sbyte* vectorMove(std.fh* self, sbyte* _First, sbyte* _Last, sbyte* _Ptr)
+  internal static unsafe sbyte* vectorMove(std.vector* self, sbyte* _First, sbyte* _Last, sbyte* _Ptr)
   {
-    sbyte* end = so(_First, _Last, _Ptr, (std.bw*)((nint)self + 4));
+    sbyte* end = so(_First, _Last, _Ptr, (std.allocator*)((nint)self + 4));
     return end;
   }
 
@@ -1074,11 +1074,11 @@ internal partial class Module1
   /// <summary>
   /// Single-byte elements need no destruction, so this does nothing.
   /// </summary>
-  internal static unsafe void destroyRange(sbyte* _First, sbyte* _Last, std.bw* _Al, std._Scalar_ptr_iterator_tag category)
+  internal static unsafe void destroyRange(sbyte* _First, sbyte* _Last, std.allocator* _Al, std._Scalar_ptr_iterator_tag category)
   {
   }
 
-  internal static unsafe void uninitializedFill(sbyte* _First, uint _Count, sbyte* _Val, std.bw* allocator, std._Scalar_ptr_iterator_tag category, std._Range_checked_iterator_tag checkedTag)
+  internal static unsafe void uninitializedFill(sbyte* _First, uint _Count, sbyte* _Val, std.allocator* allocator, std._Scalar_ptr_iterator_tag category, std._Range_checked_iterator_tag checkedTag)
   {
     su(_First, _Count, _Val);
   }
@@ -1105,7 +1105,7 @@ internal partial class Module1
     return result;
   }
 
-  internal static unsafe sbyte* uninitializedMove(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.bw* _Al, std._Undefined_move_tag moveTag, std._Range_checked_iterator_tag checkedTag)
+  internal static unsafe sbyte* uninitializedMove(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al, std._Undefined_move_tag moveTag, std._Range_checked_iterator_tag checkedTag)
   {
     sbyte* end = sy(_First, _Last, _Dest, _Al);
     return end;
@@ -1273,35 +1273,35 @@ internal partial class Module1
 
   internal static void resetPerProcessState()
   {
-    perProcessState = b.Progress.State.Uninitialized;
+    perProcessState = CrtImplementationDetails.Progress.State.Uninitialized;
   }
 
   internal static void resetNativeState()
   {
-    nativeState = b.Progress.State.Uninitialized;
+    nativeState = CrtImplementationDetails.Progress.State.Uninitialized;
   }
 
   internal static void resetPerAppDomainState()
   {
-    perAppDomainState = b.Progress.State.Uninitialized;
+    perAppDomainState = CrtImplementationDetails.Progress.State.Uninitialized;
   }
 
   internal static void resetVtablesState()
   {
-    vtablesState = b.Progress.State.Uninitialized;
+    vtablesState = CrtImplementationDetails.Progress.State.Uninitialized;
   }
 
-  internal static unsafe void initializeDefaultAppDomain(b.LanguageSupport* self)
+  internal static unsafe void initializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* self)
   {
-    gcrootAssign((fz*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+    gcrootAssign((gcroot*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
     tk();
   }
 
   [DebuggerStepThrough]
-  internal static unsafe void initializeUnloadEvents(b.LanguageSupport* self)
+  internal static unsafe void initializeUnloadEvents(CrtImplementationDetails.LanguageSupport* self)
   {
     EventHandler handler = null;
-    gcrootAssign((fz*)self, "The C++ module failed to load during registration for the unload events.\n");
+    gcrootAssign((gcroot*)self, "The C++ module failed to load during registration for the unload events.\n");
     handler = new EventHandler(domainUnload);
     registerUnloadHandler(handler);
   }
@@ -1360,7 +1360,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-  internal static unsafe void cleanup(b.LanguageSupport* self, Exception innerException)
+  internal static unsafe void cleanup(CrtImplementationDetails.LanguageSupport* self, Exception innerException)
   {
     Exception exception = null;
     bool isLast;
@@ -1397,7 +1397,7 @@ internal partial class Module1
 
   [DebuggerStepThrough]
   [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-  internal static unsafe void initialize(b.LanguageSupport* self)
+  internal static unsafe void initialize(CrtImplementationDetails.LanguageSupport* self)
   {
     bool registered;
     Exception exception = null;
@@ -1405,7 +1405,7 @@ internal partial class Module1
     RuntimeHelpers.PrepareConstrainedRegions();
     try
     {
-      gcrootAssign((fz*)self, "The C++ module failed to load.\n");
+      gcrootAssign((gcroot*)self, "The C++ module failed to load.\n");
       RuntimeHelpers.PrepareConstrainedRegions();
       try
       {
@@ -1431,7 +1431,7 @@ internal partial class Module1
       }
       // The message reported is whichever stage string was last stored in the root. This tells
       // which step of loading failed.
-      throwModuleLoadException(gcrootGet((fz*)self), exception);
+      throwModuleLoadException(gcrootGet((gcroot*)self), exception);
     }
     catch
     {
@@ -1439,23 +1439,23 @@ internal partial class Module1
       {
         cleanup(self, null);
       }
-      throwModuleLoadException(gcrootGet((fz*)self), (Exception)null);
+      throwModuleLoadException(gcrootGet((gcroot*)self), (Exception)null);
     }
   }
 
-  internal static unsafe b.LanguageSupport* languageSupportConstruct(b.LanguageSupport* self)
+  internal static unsafe CrtImplementationDetails.LanguageSupport* languageSupportConstruct(CrtImplementationDetails.LanguageSupport* self)
   {
-    gcrootConstruct((fz*)self);
+    gcrootConstruct((gcroot*)self);
     return self;
   }
 
-  internal static unsafe void languageSupportDestruct(b.LanguageSupport* self)
+  internal static unsafe void languageSupportDestruct(CrtImplementationDetails.LanguageSupport* self)
   {
-    gcrootDestruct((fz*)self);
+    gcrootDestruct((gcroot*)self);
   }
 
   [DebuggerStepThrough]
-  internal static unsafe fz* gcrootConstruct(fz* self)
+  internal static unsafe gcroot* gcrootConstruct(gcroot* self)
   {
     // The handle is allocated with a null target and stored as a 32-bit int. This layout assumes a
     // 32-bit process.
@@ -1465,7 +1465,7 @@ internal partial class Module1
   }
 
   [DebuggerStepThrough]
-  internal static unsafe void gcrootDestruct(fz* self)
+  internal static unsafe void gcrootDestruct(gcroot* self)
   {
     IntPtr pointer = new IntPtr(*(int*)self);
     GCHandle handle = (GCHandle)pointer;
@@ -1476,9 +1476,9 @@ internal partial class Module1
   }
 
   [DebuggerStepThrough]
-  internal static unsafe fz* gcrootAssign(fz* self, string value)
+  internal static unsafe gcroot* gcrootAssign(gcroot* self, string value)
   {
-    fz* result;
+    gcroot* result;
     IntPtr pointer = new IntPtr(*(int*)self);
     GCHandle handle = (GCHandle)pointer;
     // This replaces the target in place. The same handle is reused for every stage message.
@@ -1487,7 +1487,7 @@ internal partial class Module1
     return result;
   }
 
-  internal static unsafe string gcrootGet(fz* self)
+  internal static unsafe string gcrootGet(gcroot* self)
   {
     string value;
     IntPtr pointer = new IntPtr(*(int*)self);
@@ -1803,7 +1803,7 @@ internal partial class Module1
   [DebuggerStepThrough]
   internal static ModuleHandle getThisModuleHandle()
   {
-    ModuleHandle handle = typeof(b.ThisModule).Module.ModuleHandle;
+    ModuleHandle handle = typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     return handle;
   }
 

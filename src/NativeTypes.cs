@@ -5,30 +5,30 @@ using System.Runtime.InteropServices;
 namespace std
 {
   [StructLayout(LayoutKind.Sequential, Size = 32)]
-  internal struct g
+  internal struct basic_string
   {
     [StructLayout(LayoutKind.Sequential, Size = 1)]
     internal struct _Has_debug_it { }
   }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
-  internal struct bf { }
+  internal struct basic_istream { }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
-  internal struct bs
+  internal struct basic_ostream
   {
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct sentry { }
   }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
-  internal struct bq { }
+  internal struct basic_ios { }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
-  internal struct bi { }
+  internal struct basic_streambuf { }
 
   [StructLayout(LayoutKind.Sequential, Size = 1)]
-  internal struct bw { }
+  internal struct allocator { }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
   internal struct ca { }
@@ -38,31 +38,31 @@ namespace std
 
   // The input file stream: the stand-in keeps its file and stream state in these bytes.
   [StructLayout(LayoutKind.Sequential, Size = 16)]
-  internal struct er { }
+  internal struct basic_ifstream { }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
-  internal struct es { }
+  internal struct basic_stringstream { }
 
   [StructLayout(LayoutKind.Sequential, Size = 20)]
-  internal struct fh { }
+  internal struct vector { }
 
   [StructLayout(LayoutKind.Sequential, Size = 20)]
-  internal struct fj { }
+  internal struct _Vector_val { }
 
   [StructLayout(LayoutKind.Sequential, Size = 12)]
-  internal struct fk { }
+  internal struct _Vector_iterator { }
 
   [StructLayout(LayoutKind.Sequential, Size = 12)]
-  internal struct fl { }
+  internal struct _Vector_const_iterator { }
 
   [StructLayout(LayoutKind.Sequential, Size = 8)]
-  internal struct fn { }
+  internal struct _Ranit { }
 
   [StructLayout(LayoutKind.Sequential, Size = 8)]
-  internal struct fp { }
+  internal struct _Ranit_base { }
 
   [StructLayout(LayoutKind.Sequential, Size = 8)]
-  internal struct fq { }
+  internal struct _Container_base_aux_alloc_empty { }
 
   [StructLayout(LayoutKind.Sequential, Size = 4)]
   internal struct _Lockit { }
@@ -101,7 +101,7 @@ namespace std
   internal struct _Undefined_move_tag { }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
   internal static class Progress
   {
@@ -120,7 +120,7 @@ namespace b
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct fz { }
+internal struct gcroot { }
 
 [StructLayout(LayoutKind.Sequential, Size = 84)]
 internal struct Toker { }

@@ -38,7 +38,7 @@ internal partial class Module1
 
   static unsafe Module1()
   {
-    b.LanguageSupport languageSupport;
+    CrtImplementationDetails.LanguageSupport languageSupport;
     languageSupportConstruct(&languageSupport);
     try
     {
@@ -55,7 +55,7 @@ internal partial class Module1
     return main(args);
   }
 
-  internal static unsafe void tz(b.LanguageSupport* self)
+  internal static unsafe void tz(CrtImplementationDetails.LanguageSupport* self)
   {
     if (isInitializationNeeded())
     {
@@ -63,8 +63,8 @@ internal partial class Module1
     }
     domainInitialized = true;
 
-    gcrootAssign((fz*)self, "The C++ module failed to load during native initialization.\n");
-    nativeState = b.Progress.State.Started;
+    gcrootAssign((gcroot*)self, "The C++ module failed to load during native initialization.\n");
+    nativeState = CrtImplementationDetails.Progress.State.Started;
     // Native start-up is refused inside a loader-lock callback: the runtime ends the process.
     if (!isSafeToInitialize())
     {
@@ -74,18 +74,18 @@ internal partial class Module1
     no = true;
     np = true;
     ny = true;
-    nativeState = b.Progress.State.Completed;
+    nativeState = CrtImplementationDetails.Progress.State.Completed;
 
-    gcrootAssign((fz*)self, "The C++ module failed to load during process initialization.\n");
-    perProcessState = b.Progress.State.Started;
+    gcrootAssign((gcroot*)self, "The C++ module failed to load during process initialization.\n");
+    perProcessState = CrtImplementationDetails.Progress.State.Started;
     _initatexit_m();
     nn = true;
-    perProcessState = b.Progress.State.Completed;
+    perProcessState = CrtImplementationDetails.Progress.State.Completed;
 
-    gcrootAssign((fz*)self, "The C++ module failed to load during appdomain initialization.\n");
-    perAppDomainState = b.Progress.State.Started;
+    gcrootAssign((gcroot*)self, "The C++ module failed to load during appdomain initialization.\n");
+    perAppDomainState = CrtImplementationDetails.Progress.State.Started;
     _initatexit_app_domain();
-    perAppDomainState = b.Progress.State.Completed;
+    perAppDomainState = CrtImplementationDetails.Progress.State.Completed;
 
     initializeUnloadEvents(self);
     initialized = 1;

@@ -8,7 +8,7 @@ internal partial class Module1
 {
   internal static unsafe Toker* tokerConstruct(Toker* self)
   {
-    std.bw allocator;
+    std.allocator allocator;
     *(int*)self = 0;
     *(sbyte*)((nint)self + 5) = 0;
     *(sbyte*)((nint)self + 6) = 0;
@@ -16,10 +16,10 @@ internal partial class Module1
     // Each of these characters is a token of its own. A newline is one too, so callers see line ends.
     fixed (byte* singleCharTokens = Encoding.ASCII.GetBytes("(){}[];\n\0"))
     {
-      stringConstruct((std.g*)((nint)self + 8), (sbyte*)singleCharTokens);
+      stringConstruct((std.basic_string*)((nint)self + 8), (sbyte*)singleCharTokens);
     }
-    allocBaseConstruct((std.fq*)((nint)self + 40), &allocator);
-    vectorAllocate((std.fh*)((nint)self + 40), 0);
+    allocBaseConstruct((std._Container_base_aux_alloc_empty*)((nint)self + 40), &allocator);
+    vectorAllocate((std.vector*)((nint)self + 40), 0);
     // Single quotes open quotes too, so a char literal such as '"' is one token.
     *(byte*)((nint)self + 69) = 1;
     *(sbyte*)((nint)self + 70) = 0;
@@ -28,14 +28,14 @@ internal partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool tokerAttach(Toker* self, std.g* name)
+  internal static unsafe bool tokerAttach(Toker* self, std.basic_string* name)
   {
     if (*(int*)self != 0)
     {
-      fileDestruct((std.er*)*(int*)self);
+      fileDestruct((std.basic_ifstream*)*(int*)self);
       delete((void*)*(int*)self);
     }
-    std.er* stream = (std.er*)@new((uint)sizeof(std.er));
+    std.basic_ifstream* stream = (std.basic_ifstream*)@new((uint)sizeof(std.basic_ifstream));
     // Mode 1 opens for input, protection 64 shares the file with others, and flag 1 constructs the
     // virtual base.
     *(int*)self = (int)fileConstruct(stream, stringCStr(name), 1, 64, 1);
@@ -51,9 +51,9 @@ internal partial class Module1
     *(sbyte*)((nint)self + 7) = (sbyte)tokerGet(self);
   }
 
-  internal static unsafe std.g* tokerGetTok(Toker* self, std.g* result)
+  internal static unsafe std.basic_string* tokerGetTok(Toker* self, std.basic_string* result)
   {
-    std.g._Has_debug_it hasDebugIt;
+    std.basic_string._Has_debug_it hasDebugIt;
     stringConstruct(result, *hasDebugItConstruct(&hasDebugIt, true));
     tokerSkipWhiteSpace(self);
     // At end of file the token stays empty.
@@ -110,27 +110,27 @@ internal partial class Module1
   {
     if (*(int*)self != 0)
     {
-      fileDestruct((std.er*)*(int*)self);
+      fileDestruct((std.basic_ifstream*)*(int*)self);
       delete((void*)*(int*)self);
     }
-    vectorTidy((std.fh*)((nint)self + 40));
-    vectorValDestruct((std.fj*)((nint)self + 40));
-    stringDestruct((std.g*)((nint)self + 8));
+    vectorTidy((std.vector*)((nint)self + 40));
+    vectorValDestruct((std._Vector_val*)((nint)self + 40));
+    stringDestruct((std.basic_string*)((nint)self + 8));
   }
 
-  internal static unsafe sbyte* qt(std.fh* self, uint index)
+  internal static unsafe sbyte* qt(std.vector* self, uint index)
   {
     sbyte* element = (sbyte*)(*(int*)((nint)self + 8) + (int)index);
     return element;
   }
 
-  internal static unsafe sbyte* qu(std.fh* self)
+  internal static unsafe sbyte* qu(std.vector* self)
   {
     sbyte* element = (sbyte*)(*(int*)((nint)self + 12) - 1);
     return element;
   }
 
-  internal static unsafe void qw(std.fh* self)
+  internal static unsafe void qw(std.vector* self)
   {
     if (!vectorEmpty(self))
     {
@@ -149,17 +149,17 @@ internal partial class Module1
     *(int*)self = 0;
   }
 
-  internal static unsafe std.fl* qz(std.fl* self, sbyte* _Ptr, std._Container_base_secure* _Pvector)
+  internal static unsafe std._Vector_const_iterator* qz(std._Vector_const_iterator* self, sbyte* _Ptr, std._Container_base_secure* _Pvector)
   {
-    ranitConstruct((std.fn*)self);
+    ranitConstruct((std._Ranit*)self);
     *(int*)self = (int)_Pvector;
     *(int*)((nint)self + 8) = (int)_Ptr;
     return self;
   }
 
-  internal static unsafe std.fl* qz(std.fl* self, std.fl* other)
+  internal static unsafe std._Vector_const_iterator* qz(std._Vector_const_iterator* self, std._Vector_const_iterator* other)
   {
-    ranitConstruct((std.fn*)self, (std.fn*)other);
+    ranitConstruct((std._Ranit*)self, (std._Ranit*)other);
     *(int*)((nint)self + 8) = *(int*)((nint)other + 8);
     return self;
   }
@@ -169,35 +169,35 @@ internal partial class Module1
     throw new SEHException("vector<T> too long");
   }
 
-  internal static unsafe sbyte* ry(std.fl* self)
+  internal static unsafe sbyte* ry(std._Vector_const_iterator* self)
   {
     sbyte* element = (sbyte*)*(int*)((nint)self + 8);
     return element;
   }
 
-  internal static unsafe std.fl* sc(std.fl* self, int _Off)
+  internal static unsafe std._Vector_const_iterator* sc(std._Vector_const_iterator* self, int _Off)
   {
     *(int*)((nint)self + 8) = *(int*)((nint)self + 8) + _Off;
     return self;
   }
 
-  internal static unsafe void sb(std.fl* self, std.fl* _Right)
+  internal static unsafe void sb(std._Vector_const_iterator* self, std._Vector_const_iterator* _Right)
   {
     Debug.Assert(*(int*)self != 0 && *(int*)self == *(int*)_Right, "vector iterators incompatible");
   }
 
-  internal static unsafe void sf(sbyte* _First, sbyte* _Last, std.bw* _Al)
+  internal static unsafe void sf(sbyte* _First, sbyte* _Last, std.allocator* _Al)
   {
     destroyRange(_First, _Last, _Al, pointerCategory(&_First, &_Last));
   }
 
-  internal static unsafe void sg(sbyte* _First, uint _Count, sbyte* _Val, std.bw* _Al)
+  internal static unsafe void sg(sbyte* _First, uint _Count, sbyte* _Val, std.allocator* _Al)
   {
     std._Range_checked_iterator_tag checkedTag;
     uninitializedFill(_First, _Count, _Val, _Al, pointerCategory(&_First, &_First), checkedTag);
   }
 
-  internal static unsafe sbyte* so(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.bw* _Al)
+  internal static unsafe sbyte* so(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al)
   {
     std._Range_checked_iterator_tag checkedTag;
     sbyte* end = uninitializedMove(_First, _Last, _Dest, _Al, moveCategory(&_Dest), checkedTag);
@@ -210,7 +210,7 @@ internal partial class Module1
     fillCount(_First, _Count, _Val, checkedTag);
   }
 
-  internal static unsafe sbyte* sy(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.bw* _Al)
+  internal static unsafe sbyte* sy(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al)
   {
     while (_First != _Last)
     {

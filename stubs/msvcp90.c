@@ -158,10 +158,10 @@ void stringDestruct(String *self)
     self->length = self->capacity = 0;
 }
 
-/* ifstream: the file and the stream state, within std.er's 16 bytes. Its istream and ios_base
- * share its address. */
+/* ifstream: the file and the stream state, within std.basic_ifstream's 16 bytes. Its istream
+ * and ios_base share its address. */
 typedef struct { FILE *file; int state; } InputFile;
-_Static_assert(sizeof(InputFile) <= 16, "std.er has 16 bytes");
+_Static_assert(sizeof(InputFile) <= 16, "std.basic_ifstream has 16 bytes");
 enum { EOF_BIT = 1, FAIL_BIT = 2 };
 
 /* Only input files are opened here (mode ios_base::in); protection and flags change nothing. */

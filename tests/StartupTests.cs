@@ -8,9 +8,9 @@ public class StartupTests
   {
     Assert.Equal(1, Module1.initialized);
     Assert.True(Module1.domainInitialized);
-    Assert.Equal(b.Progress.State.Completed, Module1.nativeState);
-    Assert.Equal(b.Progress.State.Completed, Module1.perProcessState);
-    Assert.Equal(b.Progress.State.Completed, Module1.perAppDomainState);
+    Assert.Equal(CrtImplementationDetails.Progress.State.Completed, Module1.nativeState);
+    Assert.Equal(CrtImplementationDetails.Progress.State.Completed, Module1.perProcessState);
+    Assert.Equal(CrtImplementationDetails.Progress.State.Completed, Module1.perAppDomainState);
     Assert.Equal(__enative_startup_state.__initialized, Module1.__native_startup_state);
     Assert.Equal(1, Module1.nq);
 
