@@ -503,7 +503,7 @@ internal partial class Module1
   {
     *(int*)self = 0;
     *(int*)((nint)self + 4) = 0;
-    om(self, _Right);
+    iteratorBaseAdopt(self, _Right);
     return self;
   }
 
@@ -525,7 +525,7 @@ internal partial class Module1
   {
     // The object is always destroyed. Its memory is freed only when bit 0 of the flags is set, so
     // the same routine serves both heap and in-place objects.
-    pw(self);
+    tokerDestruct(self);
     if ((flags & 1) != 0)
     {
       delete((void*)self);
@@ -653,7 +653,7 @@ internal partial class Module1
     if (vectorSize((std.vector*)((nint)self + 40)) > 0)
     {
       // A peek looks at the last pushed-back character without removing it.
-      ch = *(qt((std.vector*)((nint)self + 40), vectorSize((std.vector*)((nint)self + 40)) - 1));
+      ch = *(vectorAt((std.vector*)((nint)self + 40), vectorSize((std.vector*)((nint)self + 40)) - 1));
     }
     else
     {
@@ -670,8 +670,8 @@ internal partial class Module1
     {
       // A get takes the pushed-back character and removes it from the vector. The cast
       // sign-extends, so bytes above 127 come out negative.
-      sbyte pushedBack = *(qu((std.vector*)((nint)self + 40)));
-      qw((std.vector*)((nint)self + 40));
+      sbyte pushedBack = *(vectorBack((std.vector*)((nint)self + 40)));
+      vectorPopBack((std.vector*)((nint)self + 40));
       ch = pushedBack;
     }
     else
@@ -706,7 +706,7 @@ internal partial class Module1
       // Characters are consumed while the current one is whitespace other than newline.
       while (isspace((int)*(sbyte*)((nint)self + 7)) != 0 && *(sbyte*)((nint)self + 7) != 10)
       {
-        qe(self);
+        tokerAdvance(self);
       }
     }
   }
@@ -892,7 +892,7 @@ internal partial class Module1
 
   internal static unsafe void ranitBaseDestruct(std._Ranit_base* self)
   {
-    po((std._Iterator_base*)self);
+    iteratorBaseOrphan((std._Iterator_base*)self);
   }
 
   internal static unsafe uint vectorCapacity(std.vector* self)
@@ -945,7 +945,7 @@ internal partial class Module1
       // allocated.
       if (vectorMaxSize(self) < _Capacity)
       {
-        ru();
+        vectorLengthError();
       }
       else
       {
@@ -960,7 +960,7 @@ internal partial class Module1
 
   internal static unsafe void vectorDestroy(std.vector* self, sbyte* _First, sbyte* _Last)
   {
-    sf(_First, _Last, (std.allocator*)((nint)self + 4));
+    destroyRange(_First, _Last, (std.allocator*)((nint)self + 4));
   }
 
   internal static unsafe void vectorTidy(std.vector* self)
@@ -980,7 +980,7 @@ internal partial class Module1
 
   internal static unsafe sbyte* vectorFill(std.vector* self, sbyte* _Ptr, uint _Count, sbyte* _Val)
   {
-    sg(_Ptr, _Count, _Val, (std.allocator*)((nint)self + 4));
+    uninitializedFill(_Ptr, _Count, _Val, (std.allocator*)((nint)self + 4));
     // The result points one past the last filled byte. For example, 3 bytes filled from p give
     // p+3.
     sbyte* end = (sbyte*)((nint)_Ptr + (int)_Count);
@@ -994,7 +994,7 @@ internal partial class Module1
 
   internal static unsafe sbyte* iteratorDereference(std._Vector_iterator* self)
   {
-    sbyte* value = ry((std._Vector_const_iterator*)self);
+    sbyte* value = constIteratorDereference((std._Vector_const_iterator*)self);
     return value;
   }
 
@@ -1012,13 +1012,13 @@ internal partial class Module1
 
   internal static unsafe std._Vector_iterator* iteratorConstruct(std._Vector_iterator* self, sbyte* _Ptr, std._Container_base_secure* _Pvector)
   {
-    qz((std._Vector_const_iterator*)self, _Ptr, _Pvector);
+    constIteratorConstruct((std._Vector_const_iterator*)self, _Ptr, _Pvector);
     return self;
   }
 
   internal static unsafe int constIteratorDifference(std._Vector_const_iterator* self, std._Vector_const_iterator* _Right)
   {
-    sb(self, _Right);
+    constIteratorCheckCompatible(self, _Right);
     // The difference is taken between the pointer fields at offset 8, after the compatibility
     // check above.
     int difference = *(int*)((nint)self + 8) - *(int*)((nint)_Right + 8);
@@ -1028,13 +1028,13 @@ internal partial class Module1
   [SpecialName]
   internal static unsafe std._Vector_iterator* iteratorConstruct(std._Vector_iterator* self, std._Vector_iterator* other)
   {
-    qz((std._Vector_const_iterator*)self, (std._Vector_const_iterator*)other);
+    constIteratorConstruct((std._Vector_const_iterator*)self, (std._Vector_const_iterator*)other);
     return self;
   }
 
   internal static unsafe std._Vector_iterator* iteratorAdd(std._Vector_iterator* self, int _Off)
   {
-    sc((std._Vector_const_iterator*)self, _Off);
+    constIteratorAdd((std._Vector_const_iterator*)self, _Off);
     std._Vector_iterator* result = self;
     return result;
   }
@@ -1053,7 +1053,7 @@ internal partial class Module1
 
   internal static unsafe sbyte* vectorMove(std.vector* self, sbyte* _First, sbyte* _Last, sbyte* _Ptr)
   {
-    sbyte* end = so(_First, _Last, _Ptr, (std.allocator*)((nint)self + 4));
+    sbyte* end = uninitializedMove(_First, _Last, _Ptr, (std.allocator*)((nint)self + 4));
     return end;
   }
 
@@ -1080,7 +1080,7 @@ internal partial class Module1
 
   internal static unsafe void uninitializedFill(sbyte* _First, uint _Count, sbyte* _Val, std.allocator* allocator, std._Scalar_ptr_iterator_tag category, std._Range_checked_iterator_tag checkedTag)
   {
-    su(_First, _Count, _Val);
+    fillCount(_First, _Count, _Val);
   }
 
   internal static unsafe sbyte* checkedBase(sbyte** _It)
@@ -1107,7 +1107,7 @@ internal partial class Module1
 
   internal static unsafe sbyte* uninitializedMove(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al, std._Undefined_move_tag moveTag, std._Range_checked_iterator_tag checkedTag)
   {
-    sbyte* end = sy(_First, _Last, _Dest, _Al);
+    sbyte* end = uninitializedCopy(_First, _Last, _Dest, _Al);
     return end;
   }
 
@@ -1238,9 +1238,9 @@ internal partial class Module1
     int needed = 1;
     // Initialization is needed unless both checks rule it out. The second check also declines when
     // native startup has already left the uninitialized state.
-    if (!tg() || nn)
+    if (!hasPerProcessInitialization() || perProcessInitialized)
     {
-      if (!th() || np || __native_startup_state != __enative_startup_state.__uninitialized)
+      if (!hasNativeInitialization() || nativeInitializedInDomain || __native_startup_state != __enative_startup_state.__uninitialized)
       {
         needed = 0;
       }
@@ -1252,7 +1252,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool isNativeInitialized()
   {
-    bool result = no;
+    bool result = nativeInitialized;
     return result;
   }
 
@@ -1294,7 +1294,7 @@ internal partial class Module1
   internal static unsafe void initializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* self)
   {
     gcrootAssign((gcroot*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-    tk();
+    initializeInDefaultDomain();
   }
 
   [DebuggerStepThrough]
@@ -1316,16 +1316,16 @@ internal partial class Module1
     // Exit callbacks registered for the default domain must only be run from it.
     Debug.Assert(AppDomain.CurrentDomain.IsDefaultAppDomain(), "This function must be called in the default domain");
     _exit_callback();
-    nn = false;
+    perProcessInitialized = false;
     // Native runtime exit runs only when the flag is set. The startup state is reset afterwards,
     // so a later initialization can start over.
-    if (ny)
+    if (nativeExitNeeded)
     {
       _cexit();
       __native_startup_state = __enative_startup_state.__uninitialized;
-      ny = false;
+      nativeExitNeeded = false;
     }
-    np = false;
+    nativeInitializedInDomain = false;
     int result = 0;
     return result;
   }
@@ -1341,7 +1341,7 @@ internal partial class Module1
       int last;
       // The reference count is shared across domains. Only the domain that brings it to zero runs
       // the final native teardown after its own exit callbacks.
-      if (Interlocked.Decrement(ref nq) == 0)
+      if (Interlocked.Decrement(ref domainCount) == 0)
       {
         last = 1;
       }
@@ -1353,7 +1353,7 @@ internal partial class Module1
       runAppExitCallbacks();
       if (isLast)
       {
-        uc();
+        uninitializeInDefaultDomain();
       }
     }
   }
@@ -1367,7 +1367,7 @@ internal partial class Module1
     try
     {
       int last;
-      if (Interlocked.Decrement(ref nq) == 0)
+      if (Interlocked.Decrement(ref domainCount) == 0)
       {
         last = 1;
       }
@@ -1379,7 +1379,7 @@ internal partial class Module1
       runAppExitCallbacks();
       if (isLast)
       {
-        uc();
+        uninitializeInDefaultDomain();
       }
     }
     catch (Exception caught)
@@ -1415,12 +1415,12 @@ internal partial class Module1
         // The increment sits in a finally block inside a constrained region, so it cannot be split
         // from setting the flag by an asynchronous abort. Cleanup then decrements only when the
         // increment really happened.
-        Interlocked.Increment(ref nq);
+        Interlocked.Increment(ref domainCount);
         registered = true;
       }
       // A failure here after the increment must undo it through cleanup before the module load
       // error is raised.
-      tz(self);
+      initializeStages(self);
     }
     catch (Exception caught)
     {
@@ -1536,7 +1536,7 @@ internal partial class Module1
   {
     // The stored handle is cleared before the new lock object is set.
     lockHandle = null;
-    up(value);
+    setLockHandle(value);
   }
 
   [DebuggerStepThrough]
@@ -1544,7 +1544,7 @@ internal partial class Module1
   internal static unsafe bool isLockInitialized()
   {
     int hasLock;
-    if (uq() != null)
+    if (getLockObject() != null)
     {
       hasLock = 1;
     }
@@ -1589,7 +1589,7 @@ internal partial class Module1
     if (lockRefCount == 0)
     {
       Debug.Assert(isLockInitialized(), "Lock must be initialized");
-      ur();
+      freeLockHandle();
     }
   }
 
@@ -1598,13 +1598,13 @@ internal partial class Module1
   {
     // The lock must be initialized first. The try variants below check that and do nothing
     // otherwise.
-    Monitor.Enter(uq());
+    Monitor.Enter(getLockObject());
   }
 
   [DebuggerStepThrough]
   internal static void exitLock()
   {
-    Monitor.Exit(uq());
+    Monitor.Exit(getLockObject());
   }
 
   [DebuggerStepThrough]
@@ -1772,9 +1772,9 @@ internal partial class Module1
       // The block holds 128 bytes, which is 32 four-byte slots. That matches the size stored
       // below, and begin equals end, so the list starts empty.
       IntPtr block = Marshal.AllocHGlobal(128);
-      od = (delegate*<void>*)_encode_pointer((void*)block.ToPointer());
-      oe = od;
-      oc = 32;
+      __onexitbegin_m = (delegate*<void>*)_encode_pointer((void*)block.ToPointer());
+      __onexitend_m = __onexitbegin_m;
+      __exit_list_size = 32;
       done = 1;
     }
     result = done;

@@ -1,5 +1,5 @@
 // The module's start: the entry point, the static constructor that starts the module, the stages
-// that initialize (Module1.cs) runs through tz, and what its unload code calls.
+// that initialize (Module1.cs) runs through, and what its unload code calls.
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -8,27 +8,27 @@ internal partial class Module1
 {
   // Per-process start-up has run.
   [FixedAddressValueType]
-  internal static bool nn;
+  internal static bool perProcessInitialized;
   // Native start-up has run (isNativeInitialized).
   [FixedAddressValueType]
-  internal static bool no;
+  internal static bool nativeInitialized;
   // Native start-up has run in this domain.
   [FixedAddressValueType]
-  internal static bool np;
+  internal static bool nativeInitializedInDomain;
   // This module started the native runtime, so it must also end it (_cexit).
   [FixedAddressValueType]
-  internal static bool ny;
+  internal static bool nativeExitNeeded;
   // The number of domains that have loaded the module.
   [FixedAddressValueType]
-  internal static int nq;
+  internal static int domainCount;
   // The default domain's exit list, as _initatexit_m sets it: encoded begin and end (void*, as
   // __onexitbegin_app_domain), size in slots.
   [FixedAddressValueType]
-  internal static unsafe void* od;
+  internal static unsafe void* __onexitbegin_m;
   [FixedAddressValueType]
-  internal static unsafe void* oe;
+  internal static unsafe void* __onexitend_m;
   [FixedAddressValueType]
-  internal static uint oc;
+  internal static uint __exit_list_size;
   [FixedAddressValueType]
   internal static uint __native_dllmain_reason = 0xFFFFFFFF;
   [FixedAddressValueType]
@@ -55,7 +55,7 @@ internal partial class Module1
     return main(args);
   }
 
-  internal static unsafe void tz(CrtImplementationDetails.LanguageSupport* self)
+  internal static unsafe void initializeStages(CrtImplementationDetails.LanguageSupport* self)
   {
     if (isInitializationNeeded())
     {
@@ -71,15 +71,15 @@ internal partial class Module1
       _amsg_exit(31);
     }
     __native_startup_state = __enative_startup_state.__initialized;
-    no = true;
-    np = true;
-    ny = true;
+    nativeInitialized = true;
+    nativeInitializedInDomain = true;
+    nativeExitNeeded = true;
     nativeState = CrtImplementationDetails.Progress.State.Completed;
 
     gcrootAssign((gcroot*)self, "The C++ module failed to load during process initialization.\n");
     perProcessState = CrtImplementationDetails.Progress.State.Started;
     _initatexit_m();
-    nn = true;
+    perProcessInitialized = true;
     perProcessState = CrtImplementationDetails.Progress.State.Completed;
 
     gcrootAssign((gcroot*)self, "The C++ module failed to load during appdomain initialization.\n");
@@ -93,42 +93,42 @@ internal partial class Module1
 
   // This module has per-process start-up work.
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool tg()
+  internal static bool hasPerProcessInitialization()
   {
     return true;
   }
 
   // This module has native start-up work.
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static bool th()
+  internal static bool hasNativeInitialization()
   {
     return true;
   }
 
   // The program runs in one domain, the default one, so the callbacks run where they are called.
-  internal static unsafe void tk()
+  internal static unsafe void initializeInDefaultDomain()
   {
     defaultDomainCallback(null);
   }
 
-  internal static unsafe void uc()
+  internal static unsafe void uninitializeInDefaultDomain()
   {
     uninitializeDefaultDomain(null);
   }
 
-  internal static unsafe void up(object value)
+  internal static unsafe void setLockHandle(object value)
   {
     lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
   }
 
-  internal static object uq()
+  internal static object getLockObject()
   {
     ValueType handle = getLockHandle();
     object value = handle != null ? ((GCHandle)handle).Target : null;
     return value;
   }
 
-  internal static unsafe void ur()
+  internal static unsafe void freeLockHandle()
   {
     ((GCHandle)getLockHandle()).Free();
     lockHandle = null;
@@ -141,7 +141,7 @@ internal partial class Module1
 
   internal static unsafe void _exit_callback()
   {
-    runExitList(ref od, ref oe);
+    runExitList(ref __onexitbegin_m, ref __onexitend_m);
   }
 
   internal static unsafe void runExitList(ref void* begin, ref void* end)

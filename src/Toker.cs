@@ -1,5 +1,5 @@
-// Toker's own members beside its helpers in Module1.cs: the constructor, attach, the advance (qe),
-// getTok and the destructor (pw), and the vector and iterator helpers that those helpers call.
+// Toker's own members beside its helpers in Module1.cs: the constructor, attach, the advance,
+// getTok and the destructor, and the vector and iterator helpers that those helpers call.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -39,12 +39,12 @@ internal partial class Module1
     // Mode 1 opens for input, protection 64 shares the file with others, and flag 1 constructs the
     // virtual base.
     *(int*)self = (int)fileConstruct(stream, stringCStr(name), 1, 64, 1);
-    qe(self);
+    tokerAdvance(self);
     bool good = iosGood((std.ios_base*)*(int*)self);
     return good;
   }
 
-  internal static unsafe void qe(Toker* self)
+  internal static unsafe void tokerAdvance(Toker* self)
   {
     *(sbyte*)((nint)self + 5) = *(sbyte*)((nint)self + 6);
     *(sbyte*)((nint)self + 6) = *(sbyte*)((nint)self + 7);
@@ -62,7 +62,7 @@ internal partial class Module1
       return result;
     }
     stringAppend(result, *(sbyte*)((nint)self + 7));
-    qe(self);
+    tokerAdvance(self);
     if (tokerIsSingleCharToken(self, *(sbyte*)((nint)self + 6)))
     {
       return result;
@@ -73,13 +73,13 @@ internal partial class Module1
       while (!tokerIsEndComment(self) && !tokerIsFileEnd(self))
       {
         stringAppend(result, *(sbyte*)((nint)self + 7));
-        qe(self);
+        tokerAdvance(self);
       }
       // A block comment keeps its closing slash. A line comment leaves its newline to the next token.
       if (*(byte*)((nint)self + 70) == 0 && !tokerIsFileEnd(self))
       {
         stringAppend(result, *(sbyte*)((nint)self + 7));
-        qe(self);
+        tokerAdvance(self);
       }
     }
     else if (tokerIsBeginQuote(self))
@@ -87,12 +87,12 @@ internal partial class Module1
       while (!tokerIsEndQuote(self) && !tokerIsFileEnd(self))
       {
         stringAppend(result, *(sbyte*)((nint)self + 7));
-        qe(self);
+        tokerAdvance(self);
       }
       if (!tokerIsFileEnd(self))
       {
         stringAppend(result, *(sbyte*)((nint)self + 7));
-        qe(self);
+        tokerAdvance(self);
       }
     }
     else
@@ -100,13 +100,13 @@ internal partial class Module1
       while (!tokerIsTokenEnd(self))
       {
         stringAppend(result, *(sbyte*)((nint)self + 7));
-        qe(self);
+        tokerAdvance(self);
       }
     }
     return result;
   }
 
-  internal static unsafe void pw(Toker* self)
+  internal static unsafe void tokerDestruct(Toker* self)
   {
     if (*(int*)self != 0)
     {
@@ -118,38 +118,38 @@ internal partial class Module1
     stringDestruct((std.basic_string*)((nint)self + 8));
   }
 
-  internal static unsafe sbyte* qt(std.vector* self, uint index)
+  internal static unsafe sbyte* vectorAt(std.vector* self, uint index)
   {
     sbyte* element = (sbyte*)(*(int*)((nint)self + 8) + (int)index);
     return element;
   }
 
-  internal static unsafe sbyte* qu(std.vector* self)
+  internal static unsafe sbyte* vectorBack(std.vector* self)
   {
     sbyte* element = (sbyte*)(*(int*)((nint)self + 12) - 1);
     return element;
   }
 
-  internal static unsafe void qw(std.vector* self)
+  internal static unsafe void vectorPopBack(std.vector* self)
   {
     if (!vectorEmpty(self))
     {
-      vectorDestroy(self, qu(self), (sbyte*)*(int*)((nint)self + 12));
+      vectorDestroy(self, vectorBack(self), (sbyte*)*(int*)((nint)self + 12));
       *(int*)((nint)self + 12) = *(int*)((nint)self + 12) - 1;
     }
   }
 
-  internal static unsafe void om(std._Iterator_base* self, std._Iterator_base* _Right)
+  internal static unsafe void iteratorBaseAdopt(std._Iterator_base* self, std._Iterator_base* _Right)
   {
     *(int*)self = *(int*)_Right;
   }
 
-  internal static unsafe void po(std._Iterator_base* self)
+  internal static unsafe void iteratorBaseOrphan(std._Iterator_base* self)
   {
     *(int*)self = 0;
   }
 
-  internal static unsafe std._Vector_const_iterator* qz(std._Vector_const_iterator* self, sbyte* _Ptr, std._Container_base_secure* _Pvector)
+  internal static unsafe std._Vector_const_iterator* constIteratorConstruct(std._Vector_const_iterator* self, sbyte* _Ptr, std._Container_base_secure* _Pvector)
   {
     ranitConstruct((std._Ranit*)self);
     *(int*)self = (int)_Pvector;
@@ -157,60 +157,60 @@ internal partial class Module1
     return self;
   }
 
-  internal static unsafe std._Vector_const_iterator* qz(std._Vector_const_iterator* self, std._Vector_const_iterator* other)
+  internal static unsafe std._Vector_const_iterator* constIteratorConstruct(std._Vector_const_iterator* self, std._Vector_const_iterator* other)
   {
     ranitConstruct((std._Ranit*)self, (std._Ranit*)other);
     *(int*)((nint)self + 8) = *(int*)((nint)other + 8);
     return self;
   }
 
-  internal static void ru()
+  internal static void vectorLengthError()
   {
     throw new SEHException("vector<T> too long");
   }
 
-  internal static unsafe sbyte* ry(std._Vector_const_iterator* self)
+  internal static unsafe sbyte* constIteratorDereference(std._Vector_const_iterator* self)
   {
     sbyte* element = (sbyte*)*(int*)((nint)self + 8);
     return element;
   }
 
-  internal static unsafe std._Vector_const_iterator* sc(std._Vector_const_iterator* self, int _Off)
+  internal static unsafe std._Vector_const_iterator* constIteratorAdd(std._Vector_const_iterator* self, int _Off)
   {
     *(int*)((nint)self + 8) = *(int*)((nint)self + 8) + _Off;
     return self;
   }
 
-  internal static unsafe void sb(std._Vector_const_iterator* self, std._Vector_const_iterator* _Right)
+  internal static unsafe void constIteratorCheckCompatible(std._Vector_const_iterator* self, std._Vector_const_iterator* _Right)
   {
     Debug.Assert(*(int*)self != 0 && *(int*)self == *(int*)_Right, "vector iterators incompatible");
   }
 
-  internal static unsafe void sf(sbyte* _First, sbyte* _Last, std.allocator* _Al)
+  internal static unsafe void destroyRange(sbyte* _First, sbyte* _Last, std.allocator* _Al)
   {
     destroyRange(_First, _Last, _Al, pointerCategory(&_First, &_Last));
   }
 
-  internal static unsafe void sg(sbyte* _First, uint _Count, sbyte* _Val, std.allocator* _Al)
+  internal static unsafe void uninitializedFill(sbyte* _First, uint _Count, sbyte* _Val, std.allocator* _Al)
   {
     std._Range_checked_iterator_tag checkedTag;
     uninitializedFill(_First, _Count, _Val, _Al, pointerCategory(&_First, &_First), checkedTag);
   }
 
-  internal static unsafe sbyte* so(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al)
+  internal static unsafe sbyte* uninitializedMove(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al)
   {
     std._Range_checked_iterator_tag checkedTag;
     sbyte* end = uninitializedMove(_First, _Last, _Dest, _Al, moveCategory(&_Dest), checkedTag);
     return end;
   }
 
-  internal static unsafe void su(sbyte* _First, uint _Count, sbyte* _Val)
+  internal static unsafe void fillCount(sbyte* _First, uint _Count, sbyte* _Val)
   {
     std._Range_checked_iterator_tag checkedTag;
     fillCount(_First, _Count, _Val, checkedTag);
   }
 
-  internal static unsafe sbyte* sy(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al)
+  internal static unsafe sbyte* uninitializedCopy(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al)
   {
     while (_First != _Last)
     {

@@ -12,15 +12,15 @@ public class StartupTests
     Assert.Equal(CrtImplementationDetails.Progress.State.Completed, Module1.perProcessState);
     Assert.Equal(CrtImplementationDetails.Progress.State.Completed, Module1.perAppDomainState);
     Assert.Equal(__enative_startup_state.__initialized, Module1.__native_startup_state);
-    Assert.Equal(1, Module1.nq);
+    Assert.Equal(1, Module1.domainCount);
 
     Module1.domainUnload(null, EventArgs.Empty);
-    Assert.Equal(0, Module1.nq);
-    Assert.False(Module1.nn);
+    Assert.Equal(0, Module1.domainCount);
+    Assert.False(Module1.perProcessInitialized);
     Assert.Equal(__enative_startup_state.__uninitialized, Module1.__native_startup_state);
 
     Module1.domainUnload(null, EventArgs.Empty);
-    Assert.Equal(0, Module1.nq);
+    Assert.Equal(0, Module1.domainCount);
   }
 
   [Fact]
@@ -71,19 +71,19 @@ public class StartupTests
   [InlineData(true, true, 0, false)]
   public void InitializationIsNeededUntilBothStartsHaveRun(bool perProcess, bool native, int state, bool needed)
   {
-    bool nn = Module1.nn, np = Module1.np;
+    bool perProcessWas = Module1.perProcessInitialized, nativeWas = Module1.nativeInitializedInDomain;
     __enative_startup_state startup = Module1.__native_startup_state;
     try
     {
-      Module1.nn = perProcess;
-      Module1.np = native;
+      Module1.perProcessInitialized = perProcess;
+      Module1.nativeInitializedInDomain = native;
       Module1.__native_startup_state = (__enative_startup_state)state;
       Assert.Equal(needed, Module1.isInitializationNeeded());
     }
     finally
     {
-      Module1.nn = nn;
-      Module1.np = np;
+      Module1.perProcessInitialized = perProcessWas;
+      Module1.nativeInitializedInDomain = nativeWas;
       Module1.__native_startup_state = startup;
     }
   }
