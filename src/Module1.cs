@@ -528,10 +528,10 @@ internal partial class Module1
     tokerDestruct(self);
     if ((flags & 1) != 0)
     {
-      delete((void*)self);
+      delete(self);
     }
     // The pointer is returned even after deletion. Callers must not dereference it.
-    void* result = (void*)self;
+    void* result = self;
     return result;
   }
 
@@ -704,7 +704,7 @@ internal partial class Module1
     if (*(sbyte*)((nint)self + 7) != 10)
     {
       // Characters are consumed while the current one is whitespace other than newline.
-      while (isspace((int)*(sbyte*)((nint)self + 7)) != 0 && *(sbyte*)((nint)self + 7) != 10)
+      while (isspace(*(sbyte*)((nint)self + 7)) != 0 && *(sbyte*)((nint)self + 7) != 10)
       {
         tokerAdvance(self);
       }
@@ -716,7 +716,7 @@ internal partial class Module1
   {
     bool result;
     // Letters, digits and the underscore (code 95) can be part of an identifier.
-    if (isalpha((int)ch) != 0 || ch == 95 || isdigit((int)ch) != 0)
+    if (isalpha(ch) != 0 || ch == 95 || isdigit(ch) != 0)
     {
       result = true;
     }
@@ -734,7 +734,7 @@ internal partial class Module1
     // Offset 6 holds the previous character and offset 7 the current one. A token ends at
     // whitespace, at or after a single-character token, at a change between identifier and
     // non-identifier characters, or at end of file.
-    if (isspace((int)*(sbyte*)((nint)self + 7)) != 0)
+    if (isspace(*(sbyte*)((nint)self + 7)) != 0)
     {
       result = true;
     }
@@ -983,7 +983,7 @@ internal partial class Module1
     uninitializedFill(_Ptr, _Count, _Val, (std.allocator*)((nint)self + 4));
     // The result points one past the last filled byte. For example, 3 bytes filled from p give
     // p+3.
-    sbyte* end = (sbyte*)((nint)_Ptr + (int)_Count);
+    sbyte* end = _Ptr + _Count;
     return end;
   }
 
@@ -1125,7 +1125,7 @@ internal partial class Module1
     {
       *_First = *_Val;
       _Count -= 1;
-      _First = (sbyte*)((nint)_First + 1);
+      _First++;
     }
   }
 
@@ -1439,7 +1439,7 @@ internal partial class Module1
       {
         cleanup(self, null);
       }
-      throwModuleLoadException(gcrootGet((gcroot*)self), (Exception)null);
+      throwModuleLoadException(gcrootGet((gcroot*)self), null);
     }
   }
 
@@ -1459,7 +1459,7 @@ internal partial class Module1
   {
     // The handle is allocated with a null target and stored as a 32-bit int. This layout assumes a
     // 32-bit process.
-    IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
+    IntPtr handle = (IntPtr)GCHandle.Alloc(null);
     *(int*)self = (int)handle.ToPointer();
     return self;
   }
@@ -1482,7 +1482,7 @@ internal partial class Module1
     IntPtr pointer = new IntPtr(*(int*)self);
     GCHandle handle = (GCHandle)pointer;
     // This replaces the target in place. The same handle is reused for every stage message.
-    handle.Target = (object)value;
+    handle.Target = value;
     result = self;
     return result;
   }
@@ -1772,7 +1772,7 @@ internal partial class Module1
       // The block holds 128 bytes, which is 32 four-byte slots. That matches the size stored
       // below, and begin equals end, so the list starts empty.
       IntPtr block = Marshal.AllocHGlobal(128);
-      __onexitbegin_m = (delegate*<void>*)_encode_pointer((void*)block.ToPointer());
+      __onexitbegin_m = _encode_pointer(block.ToPointer());
       __onexitend_m = __onexitbegin_m;
       __exit_list_size = 32;
       done = 1;
@@ -1792,7 +1792,7 @@ internal partial class Module1
       // Unlike the default-domain version, it returns 1 even when the lock could not be
       // initialized.
       IntPtr block = Marshal.AllocHGlobal(128);
-      __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer((void*)block.ToPointer());
+      __onexitbegin_app_domain = _encode_pointer(block.ToPointer());
       __onexitend_app_domain = __onexitbegin_app_domain;
       __exit_list_size_app_domain = 32;
     }

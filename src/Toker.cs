@@ -215,8 +215,8 @@ internal partial class Module1
     while (_First != _Last)
     {
       *_Dest = *_First;
-      _First = (sbyte*)((nint)_First + 1);
-      _Dest = (sbyte*)((nint)_Dest + 1);
+      _First++;
+      _Dest++;
     }
     return _Dest;
   }
