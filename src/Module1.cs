@@ -531,8 +531,7 @@ internal partial class Module1
       delete(self);
     }
     // The pointer is returned even after deletion. Callers must not dereference it.
-    void* result = self;
-    return result;
+    return self;
   }
 
   internal static int main(string[] args)
@@ -983,8 +982,7 @@ internal partial class Module1
     uninitializedFill(_Ptr, _Count, _Val, (std.allocator*)((nint)self + 4));
     // The result points one past the last filled byte. For example, 3 bytes filled from p give
     // p+3.
-    sbyte* end = _Ptr + _Count;
-    return end;
+    return _Ptr + _Count;
   }
 
   internal static unsafe void allocBaseDestruct(std._Container_base_aux_alloc_empty* self)
@@ -1035,8 +1033,7 @@ internal partial class Module1
   internal static unsafe std._Vector_iterator* iteratorAdd(std._Vector_iterator* self, int _Off)
   {
     constIteratorAdd((std._Vector_const_iterator*)self, _Off);
-    std._Vector_iterator* result = self;
-    return result;
+    return self;
   }
 
   internal static unsafe std._Ranit* ranitConstruct(std._Ranit* self)
@@ -1059,16 +1056,13 @@ internal partial class Module1
 
   internal static unsafe std.random_access_iterator_tag* iteratorCategory(std.random_access_iterator_tag* self, sbyte** iterator)
   {
-    std.random_access_iterator_tag* result = self;
-    return result;
+    return self;
   }
 
   internal static unsafe std._Scalar_ptr_iterator_tag pointerCategory(sbyte** first, sbyte** last)
   {
-    std._Scalar_ptr_iterator_tag result;
     std._Scalar_ptr_iterator_tag tag;
-    result = tag;
-    return result;
+    return tag;
   }
 
   /// <summary>
@@ -1093,16 +1087,13 @@ internal partial class Module1
 
   internal static unsafe std.random_access_iterator_tag* iteratorCategory(std.random_access_iterator_tag* self, sbyte** first, sbyte** last)
   {
-    std.random_access_iterator_tag* result = self;
-    return result;
+    return self;
   }
 
   internal static unsafe std._Undefined_move_tag moveCategory(sbyte** iterator)
   {
-    std._Undefined_move_tag result;
     std._Undefined_move_tag tag;
-    result = tag;
-    return result;
+    return tag;
   }
 
   internal static unsafe sbyte* uninitializedMove(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al, std._Undefined_move_tag moveTag, std._Range_checked_iterator_tag checkedTag)
@@ -1228,8 +1219,7 @@ internal partial class Module1
   {
     // This callback does no work and always reports 0.
     GC.KeepAlive(int.MaxValue);
-    int result = 0;
-    return result;
+    return 0;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -1252,8 +1242,7 @@ internal partial class Module1
   [return: MarshalAs(UnmanagedType.U1)]
   internal static bool isNativeInitialized()
   {
-    bool result = nativeInitialized;
-    return result;
+    return nativeInitialized;
   }
 
   internal static void resetInitialized()
@@ -1326,8 +1315,7 @@ internal partial class Module1
       nativeExitNeeded = false;
     }
     nativeInitializedInDomain = false;
-    int result = 0;
-    return result;
+    return 0;
   }
 
   [PrePrepareMethod]
@@ -1478,22 +1466,18 @@ internal partial class Module1
   [DebuggerStepThrough]
   internal static unsafe gcroot* gcrootAssign(gcroot* self, string value)
   {
-    gcroot* result;
     IntPtr pointer = new IntPtr(*(int*)self);
     GCHandle handle = (GCHandle)pointer;
     // This replaces the target in place. The same handle is reused for every stage message.
     handle.Target = value;
-    result = self;
-    return result;
+    return self;
   }
 
   internal static unsafe string gcrootGet(gcroot* self)
   {
-    string value;
     IntPtr pointer = new IntPtr(*(int*)self);
     GCHandle handle = (GCHandle)pointer;
-    value = (string)handle.Target;
-    return value;
+    return (string)handle.Target;
   }
 
   [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -1617,8 +1601,7 @@ internal partial class Module1
       enterLock();
       entered = true;
     }
-    bool result = entered;
-    return result;
+    return entered;
   }
 
   [DebuggerStepThrough]
@@ -1631,8 +1614,7 @@ internal partial class Module1
       exitLock();
       exited = true;
     }
-    bool result = exited;
-    return result;
+    return exited;
   }
 
   [DebuggerStepThrough]
@@ -1640,8 +1622,7 @@ internal partial class Module1
   internal static unsafe bool initializeLock()
   {
     addLockReference();
-    bool result = isLockInitialized();
-    return result;
+    return isLockInitialized();
   }
 
   [DebuggerStepThrough]

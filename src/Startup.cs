@@ -124,8 +124,7 @@ internal partial class Module1
   internal static object getLockObject()
   {
     ValueType handle = getLockHandle();
-    object value = handle != null ? ((GCHandle)handle).Target : null;
-    return value;
+    return handle != null ? ((GCHandle)handle).Target : null;
   }
 
   internal static unsafe void freeLockHandle()

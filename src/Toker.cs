@@ -40,8 +40,7 @@ internal partial class Module1
     // virtual base.
     *(int*)self = (int)fileConstruct(stream, stringCStr(name), 1, 64, 1);
     tokerAdvance(self);
-    bool good = iosGood((std.ios_base*)*(int*)self);
-    return good;
+    return iosGood((std.ios_base*)*(int*)self);
   }
 
   internal static unsafe void tokerAdvance(Toker* self)
@@ -120,14 +119,12 @@ internal partial class Module1
 
   internal static unsafe sbyte* vectorAt(std.vector* self, uint index)
   {
-    sbyte* element = (sbyte*)(*(int*)((nint)self + 8) + (int)index);
-    return element;
+    return (sbyte*)(*(int*)((nint)self + 8) + (int)index);
   }
 
   internal static unsafe sbyte* vectorBack(std.vector* self)
   {
-    sbyte* element = (sbyte*)(*(int*)((nint)self + 12) - 1);
-    return element;
+    return (sbyte*)(*(int*)((nint)self + 12) - 1);
   }
 
   internal static unsafe void vectorPopBack(std.vector* self)
@@ -171,8 +168,7 @@ internal partial class Module1
 
   internal static unsafe sbyte* constIteratorDereference(std._Vector_const_iterator* self)
   {
-    sbyte* element = (sbyte*)*(int*)((nint)self + 8);
-    return element;
+    return (sbyte*)*(int*)((nint)self + 8);
   }
 
   internal static unsafe std._Vector_const_iterator* constIteratorAdd(std._Vector_const_iterator* self, int _Off)
@@ -200,8 +196,7 @@ internal partial class Module1
   internal static unsafe sbyte* uninitializedMove(sbyte* _First, sbyte* _Last, sbyte* _Dest, std.allocator* _Al)
   {
     std._Range_checked_iterator_tag checkedTag;
-    sbyte* end = uninitializedMove(_First, _Last, _Dest, _Al, moveCategory(&_Dest), checkedTag);
-    return end;
+    return uninitializedMove(_First, _Last, _Dest, _Al, moveCategory(&_Dest), checkedTag);
   }
 
   internal static unsafe void fillCount(sbyte* _First, uint _Count, sbyte* _Val)
